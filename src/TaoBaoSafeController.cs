@@ -2,6 +2,7 @@ using CommonExtend;
 using Brineren.Entity;
 using Brineren.Safe.Api.Central;
 using Brineren.Safe.Api.TaoBao;
+using orderSensitiveInfo = Brineren.Safe.Api.TaoBao.orderSensitiveInfo;
 using Brineren.Safe.Dal.Process;
 using Brineren.Tool;
 using System;
