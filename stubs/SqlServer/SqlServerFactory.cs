@@ -32,7 +32,10 @@ namespace SqlServer
     {
         public override SqliteCommand CreateCommand()
         {
-            return new SqlServerCommand { Connection = this };
+            using (SqliteCommand command = base.CreateCommand())
+            {
+                return new SqlServerCommand { Connection = this, Transaction = command.Transaction, CommandTimeout = command.CommandTimeout };
+            }
         }
     }
 
