@@ -32,10 +32,7 @@ namespace SqlServer
     {
         public override SqliteCommand CreateCommand()
         {
-            using (SqliteCommand command = base.CreateCommand())
-            {
-                return new SqlServerCommand { Connection = this, Transaction = command.Transaction, CommandTimeout = command.CommandTimeout };
-            }
+            return new SqlServerCommand { Connection = this, Transaction = Transaction, CommandTimeout = DefaultTimeout };
         }
     }
 
