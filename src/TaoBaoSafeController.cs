@@ -349,8 +349,11 @@ namespace Brineren.Safe.Controller
                                     orderSensitiveInfo.IsSplit = IsSplit;
                                     orderSensitiveInfo.OrderType = OrderType;
                                     //解密场景及使用天数，未传入时使用默认值
-                                    orderSensitiveInfo.Scene = para.GetDicValueCaseInsensitive("Scene", "1004");
-                                    orderSensitiveInfo.SecretNoDays = ConvertService.ConvertToInt(para.GetDicValueCaseInsensitive("SecretNoDays", "30"));
+                                    if (string.IsNullOrEmpty(orderSensitiveInfo.Scene))
+                                    {
+                                        orderSensitiveInfo.Scene = para.GetDicValueCaseInsensitive("Scene", "1004");
+                                        orderSensitiveInfo.SecretNoDays = ConvertService.ConvertToInt(para.GetDicValueCaseInsensitive("SecretNoDays", "30"));
+                                    }
                                     //已取消的订单处理
                                     if ((new int[] { (int)Enumre.EnumKS2OrderStatus.TaoBaoUserCancel, (int)Enumre.EnumKS2OrderStatus.TaoBaoAdminCancel }).Contains(OrderStatusID))
                                     {

@@ -157,24 +157,28 @@ namespace Brineren.Safe.Controller.Tests
         }
 
         [Fact]
-        public void SecretNumbersAreSavedWithTheCancelledOrdersScene()
+        public void SecretNumbersAreSavedWithTheSceneOfCancelledOrdersAndFinishedTrades()
         {
             string shop = Shop();
-            string normal = TestDb.NewId("TB"), userCancel = TestDb.NewId("TB"), adminCancel = TestDb.NewId("TB"), plainMobile = TestDb.NewId("TB");
+            string normal = TestDb.NewId("TB"), userCancel = TestDb.NewId("TB"), adminCancel = TestDb.NewId("TB"), plainMobile = TestDb.NewId("TB"), finished = TestDb.NewId("TB");
             long normalTid = Trade("oaid-" + normal, "甲", "13800000000-1234");
             Order(shop, normal, normalTid.ToString());
             Order(shop, userCancel, Trade("oaid-" + userCancel, "乙", "13800000000-2345").ToString(), orderStatusId: 9);
             Order(shop, adminCancel, Trade("oaid-" + adminCancel, "丙", "13800000000-3456").ToString(), orderStatusId: 10);
             Order(shop, plainMobile, Trade("oaid-" + plainMobile, "丁", "13800000000").ToString());
+            long finishedTid = Trade("oaid-" + finished, "戊", "13800000000-4567");
+            OrderDecrypt.Trades[finishedTid].Status = "TRADE_FINISHED";
+            Order(shop, finished, finishedTid.ToString());
 
-            TaoBaoSafeController.DecryptReceiverInfo(TestDb.Orders(new string[0], normal, userCancel, adminCancel, plainMobile), null, null, null);
+            TaoBaoSafeController.DecryptReceiverInfo(TestDb.Orders(new string[0], normal, userCancel, adminCancel, plainMobile, finished), null, null, null);
 
-            DataTable saved = TestDb.Query("SELECT RetailOrderID, EOrderID, PlatformID, Scene, Secret_no, Secret_no_days FROM KS2_OrderSecretInfo WHERE RetailOrderID IN (@p0, @p1, @p2, @p3) ORDER BY Secret_no",
-                normal, userCancel, adminCancel, plainMobile);
+            DataTable saved = TestDb.Query("SELECT RetailOrderID, EOrderID, PlatformID, Scene, Secret_no, Secret_no_days FROM KS2_OrderSecretInfo WHERE RetailOrderID IN (@p0, @p1, @p2, @p3, @p4) ORDER BY Secret_no",
+                normal, userCancel, adminCancel, plainMobile, finished);
             Assert.Equal(new[] { normal, normalTid.ToString(), "1", "1004", "13800000000-1234", "30" }, saved.Rows[0].ItemArray.Select(v => v.ToString()));
             Assert.Equal(new[] { userCancel, "2001", "13800000000-2345", "1" }, saved.Rows[1].ItemArray.Where((v, i) => i == 0 || i > 2).Select(v => v.ToString()));
             Assert.Equal(new[] { adminCancel, "2001", "13800000000-3456", "1" }, saved.Rows[2].ItemArray.Where((v, i) => i == 0 || i > 2).Select(v => v.ToString()));
-            Assert.Equal(3, saved.Rows.Count);
+            Assert.Equal(new[] { finished, "2001", "13800000000-4567", "1" }, saved.Rows[3].ItemArray.Where((v, i) => i == 0 || i > 2).Select(v => v.ToString()));
+            Assert.Equal(4, saved.Rows.Count);
         }
     }
 }
