@@ -56,7 +56,7 @@ namespace Brineren.Safe.Controller.Tests
                 ReceiverNameEncrypt = TDEClient.Encrypt("张三"), ReceiverMobileEncrypt = TDEClient.Encrypt("13800000001"),
                 ReceiverPhoneEncrypt = TDEClient.Encrypt("010-88886666"), ReceiverAddressEncrypt = TDEClient.Encrypt("北京市朝阳区建国路 1 号")
             });
-            // On the caller's connection without a transaction: the SQL Server stand-in can't end one
+            // On the caller's connection, without a transaction so that the overload without one runs too
             using (DbConnection conn = TestDb.Db.OpenConnection())
             {
                 DbTransaction trans = null;
