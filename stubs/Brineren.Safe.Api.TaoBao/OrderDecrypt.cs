@@ -74,7 +74,7 @@ namespace Brineren.Safe.Api.TaoBao
                     errorOrders.Add(order);
                     continue;
                 }
-                orderSensitiveInfo info = order.IsNotOaidDecryptField ? Decrypt(order) : Answer(order);
+                orderSensitiveInfo info = order.IsNotOaidDecryptField ? Map(order, SecurityClient.Decrypt) : Answer(order);
                 info.ReceiverName = receiver.ReceiverName;
                 info.ReceiverMobile = receiver.ReceiverMobile;
                 info.ReceiverPhone = receiver.ReceiverPhone;
@@ -88,35 +88,27 @@ namespace Brineren.Safe.Api.TaoBao
 
         public List<orderSensitiveInfo> DecryptValue(string sessionKey, List<orderSensitiveInfo> orders)
         {
-            return orders.Select(Decrypt).ToList();
+            return orders.Select(o => Map(o, SecurityClient.Decrypt)).ToList();
         }
 
         public List<orderSensitiveInfo> EncryptValue(string sessionKey, List<orderSensitiveInfo> orders)
         {
-            return orders.Select(o =>
-            {
-                orderSensitiveInfo info = Answer(o);
-                info.ReceiverName = SecurityClient.Encrypt(o.ReceiverName, "simple");
-                info.ReceiverMobile = SecurityClient.Encrypt(o.ReceiverMobile, "phone");
-                info.ReceiverPhone = SecurityClient.Encrypt(o.ReceiverPhone, "simple");
-                info.ReceiverAddress = SecurityClient.Encrypt(o.ReceiverAddress, "simple");
-                info.BuyerNick = SecurityClient.Encrypt(o.BuyerNick, "simple");
-                info.BuyerAlipayNo = SecurityClient.Encrypt(o.BuyerAlipayNo, "simple");
-                info.BuyerEmail = SecurityClient.Encrypt(o.BuyerEmail, "simple");
-                return info;
-            }).ToList();
+            return orders.Select(o => Map(o, SecurityClient.Encrypt)).ToList();
         }
 
-        private static orderSensitiveInfo Decrypt(orderSensitiveInfo order)
+        /// <summary>
+        /// Each field through convert(value, type): the mobile as "phone", the rest as "simple"
+        /// </summary>
+        private static orderSensitiveInfo Map(orderSensitiveInfo order, System.Func<string, string, string> convert)
         {
             orderSensitiveInfo info = Answer(order);
-            info.ReceiverName = SecurityClient.Decrypt(order.ReceiverName, "simple");
-            info.ReceiverMobile = SecurityClient.Decrypt(order.ReceiverMobile, "phone");
-            info.ReceiverPhone = SecurityClient.Decrypt(order.ReceiverPhone, "simple");
-            info.ReceiverAddress = SecurityClient.Decrypt(order.ReceiverAddress, "simple");
-            info.BuyerNick = SecurityClient.Decrypt(order.BuyerNick, "simple");
-            info.BuyerAlipayNo = SecurityClient.Decrypt(order.BuyerAlipayNo, "simple");
-            info.BuyerEmail = SecurityClient.Decrypt(order.BuyerEmail, "simple");
+            info.ReceiverName = convert(order.ReceiverName, "simple");
+            info.ReceiverMobile = convert(order.ReceiverMobile, "phone");
+            info.ReceiverPhone = convert(order.ReceiverPhone, "simple");
+            info.ReceiverAddress = convert(order.ReceiverAddress, "simple");
+            info.BuyerNick = convert(order.BuyerNick, "simple");
+            info.BuyerAlipayNo = convert(order.BuyerAlipayNo, "simple");
+            info.BuyerEmail = convert(order.BuyerEmail, "simple");
             return info;
         }
 
