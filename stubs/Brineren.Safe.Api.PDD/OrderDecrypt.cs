@@ -1,6 +1,7 @@
 // Stand-in for the PDD open-platform client, whose servers can't be reached from here: ciphertext is
-// ~cipher~index~1~~ (the shared stand-in cipher, and a search index of the plaintext), and
-// WaybillTypeReport keeps what was reported so a run can read it.
+// ~cipher~index~1~~ (the shared stand-in cipher, and a search index of the plaintext);
+// WaybillTypeReport keeps what was reported and EncryptValue the size of each batch, so a run can
+// read them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,6 +27,11 @@ namespace Brineren.Safe.Api.PDD
         /// </summary>
         public static readonly List<(List<string> OrderSns, int Type, string Token)> WaybillReports = new List<(List<string>, int, string)>();
 
+        /// <summary>
+        /// Number of orders in each EncryptValue call
+        /// </summary>
+        public static readonly List<int> EncryptBatches = new List<int>();
+
         public List<orderSensitiveInfo> DecryptValue(List<orderSensitiveInfo> orders, string sessionKey)
         {
             return Map(orders, value => StandInCipher.Decrypt(Platform, value?.Split('~', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()));
@@ -33,6 +39,7 @@ namespace Brineren.Safe.Api.PDD
 
         public List<orderSensitiveInfo> EncryptValue(List<orderSensitiveInfo> orders, string sessionKey)
         {
+            EncryptBatches.Add(orders.Count);
             return Map(orders, value => string.IsNullOrEmpty(value) ? value : "~" + StandInCipher.Encrypt(Platform, value) + "~" + StandInCipher.Index(Platform, value) + "~1~~");
         }
 
