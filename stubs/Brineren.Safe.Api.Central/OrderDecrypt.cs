@@ -2,7 +2,7 @@
 // ciphertext takes each platform's form, with one key per platform of the shared stand-in cipher:
 // YouZan (20) $cipher$1$, YunMall (42) the Base64 cipher alone, any other platform #index#cipher#.
 // Search indexes are computed from the plaintext. Third-party (OMS) orders are read by oaid from a
-// small in-memory store that its caller fills, and XiaoDian reports are kept so a run can read them.
+// small in-memory store that its caller fills; requests and XiaoDian reports are kept so a run can read them.
 using System.Collections.Generic;
 using System.Linq;
 using Brineren.Entity;
@@ -32,18 +32,26 @@ namespace Brineren.Safe.Api.Central
         /// </summary>
         public static readonly List<(string KSCustomerID, int Type, List<string> EOrderIDs)> XiaoDianReports = new List<(string, int, List<string>)>();
 
+        /// <summary>
+        /// Requests received: method, customer, platform and the orders sent
+        /// </summary>
+        public static readonly List<(string Method, string KSCustomerID, int PlatformID, List<orderSensitiveInfo> Orders)> Requests = new List<(string, string, int, List<orderSensitiveInfo>)>();
+
         public List<orderSensitiveInfo> DecryptValue(string ksCustomerId, int platformId, List<orderSensitiveInfo> orders)
         {
+            Requests.Add((nameof(DecryptValue), ksCustomerId, platformId, orders.ToList()));
             return Map(orders, value => Decrypt(platformId, value));
         }
 
         public List<orderSensitiveInfo> EncryptValue(string ksCustomerId, int platformId, List<orderSensitiveInfo> orders)
         {
+            Requests.Add((nameof(EncryptValue), ksCustomerId, platformId, orders.ToList()));
             return Map(orders, value => Encrypt(platformId, value));
         }
 
         public List<orderSensitiveInfo> SearchValue(string ksCustomerId, int platformId, List<orderSensitiveInfo> orders)
         {
+            Requests.Add((nameof(SearchValue), ksCustomerId, platformId, orders.ToList()));
             return Map(orders, value => StandInCipher.Index(Platform(platformId), value));
         }
 
@@ -52,7 +60,8 @@ namespace Brineren.Safe.Api.Central
         /// </summary>
         public List<orderSensitiveInfo> SensitiveValue(string ksCustomerId, int platformId, List<orderSensitiveInfo> orders)
         {
-            return DecryptValue(ksCustomerId, platformId, orders);
+            Requests.Add((nameof(SensitiveValue), ksCustomerId, platformId, orders.ToList()));
+            return Map(orders, value => Decrypt(platformId, value));
         }
 
         public void XiaoDianOrdeReportList(string ksCustomerId, List<string> eOrderIds, int type)
