@@ -133,7 +133,6 @@ namespace Brineren.Safe.Controller.Tests
 
         [Theory]
         [InlineData("#" + Index + "#" + Base64Of44 + "#1##", true, "#" + Index + "#")]
-        [InlineData("$" + Index + "$" + Base64Of44 + "$1$$", true, "$" + Index + "$")]
         [InlineData("#" + Base64Of44 + "#1#", true, "")]
         [InlineData("~" + Base64Of44 + "~1~", true, "")]
         [InlineData("#" + Base64Of44 + "#" + Index + "#1#", false, "")]

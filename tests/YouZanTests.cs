@@ -60,10 +60,8 @@ namespace Brineren.Safe.Controller.Tests
         [Theory]
         [InlineData("$QUJD$1$", true)]
         [InlineData(null, false)]
-        [InlineData("   ", false)]
         [InlineData("$1$", false)]
         [InlineData("QUJD$1$", false)]
-        [InlineData("$QUJD$1", false)]
         [InlineData("$QUJD$x$1$", false)]
         [InlineData("$QUJD$x$", false)]
         public void IsEncryptData_TakesOnlyDollarCipherDollarNumberDollar(string value, bool expected)

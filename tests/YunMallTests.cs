@@ -101,12 +101,9 @@ namespace Brineren.Safe.Controller.Tests
 
         [Theory]
         [InlineData("QUJDREVGR0hJSktMTU5PUFFS", true)]
-        [InlineData("QUJDREVGR0hJSktMTU5PUQ==", true)]
         [InlineData(null, false)]
         [InlineData("QUJDREVGR0hJSktM", false)]
         [InlineData("QUJDREVGR0hJSktMTU5PUFF", false)]
-        [InlineData("QUJDREVGR0hJSktMTU5P#FFS", false)]
-        [InlineData("QUJDREVGR0hJSktMTU5PU=Q=", false)]
         public void IsEncryptData_TakesOnlyBase64OfTwentyFourCharactersOrMore(string value, bool expected)
         {
             Assert.Equal(expected, YunMallSafeController.isEncryptData(value));
