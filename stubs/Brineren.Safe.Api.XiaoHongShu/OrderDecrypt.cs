@@ -64,27 +64,27 @@ namespace Brineren.Safe.Api.XiaoHongShu
 
         public List<orderSensitiveInfo> DecryptValue(bool isSensitive, string action, string appUserId, List<orderSensitiveInfo> orders)
         {
-            return orders.Select(o => new orderSensitiveInfo
-            {
-                OrderNo = o.OrderNo,
-                EOrderID = o.EOrderID,
-                ReceiverName = Mask(isSensitive, "ReceiverName", ApiEncryptClient.Decrypt(o.ReceiverName)),
-                ReceiverMobile = Mask(isSensitive, "ReceiverMobile", ApiEncryptClient.Decrypt(o.ReceiverMobile)),
-                ReceiverPhone = Mask(isSensitive, "ReceiverPhone", ApiEncryptClient.Decrypt(o.ReceiverPhone)),
-                ReceiverAddress = Mask(isSensitive, "ReceiverAddress", ApiEncryptClient.Decrypt(o.ReceiverAddress))
-            }).ToList();
+            return Map(orders, (field, value) => Mask(isSensitive, field, ApiEncryptClient.Decrypt(value)));
         }
 
         public List<orderSensitiveInfo> SearchValue(List<orderSensitiveInfo> orders)
+        {
+            return Map(orders, (field, value) => ApiEncryptClient.Index(value));
+        }
+
+        /// <summary>
+        /// Each receiver field through convert(field name, value)
+        /// </summary>
+        private static List<orderSensitiveInfo> Map(List<orderSensitiveInfo> orders, System.Func<string, string, string> convert)
         {
             return orders.Select(o => new orderSensitiveInfo
             {
                 OrderNo = o.OrderNo,
                 EOrderID = o.EOrderID,
-                ReceiverName = ApiEncryptClient.Index(o.ReceiverName),
-                ReceiverMobile = ApiEncryptClient.Index(o.ReceiverMobile),
-                ReceiverPhone = ApiEncryptClient.Index(o.ReceiverPhone),
-                ReceiverAddress = ApiEncryptClient.Index(o.ReceiverAddress)
+                ReceiverName = convert("ReceiverName", o.ReceiverName),
+                ReceiverMobile = convert("ReceiverMobile", o.ReceiverMobile),
+                ReceiverPhone = convert("ReceiverPhone", o.ReceiverPhone),
+                ReceiverAddress = convert("ReceiverAddress", o.ReceiverAddress)
             }).ToList();
         }
 
