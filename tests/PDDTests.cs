@@ -153,26 +153,37 @@ namespace Brineren.Safe.Controller.Tests
             string eOrderID = TestDb.NewId();
             DataRow order = Store(Receiver.Shop("pdd-token"), eOrderID, null, Plain);
             string id = order["RetailOrderID"].ToString();
+            TestDb.Db.ExecuteNonQuery(null, null, "UPDATE KS2_RetailOrder SET PaymentAmount=@p0 WHERE RetailOrderID=@p1", 99.90m, id);
+            // Whole prices outnumber fractions: a reader of SQLite types a column from its most common values
             TestDb.Insert("KS2_RetailOrderGoods", new { RetailOrderID = id, BarCode = "B001", Quantity = 2, DiscountPrice = 9 });
+            TestDb.Insert("KS2_RetailOrderGoods", new { RetailOrderID = id, BarCode = "B002", Quantity = 2, DiscountPrice = 30.00m });
+            TestDb.Insert("KS2_RetailOrderGoods", new { RetailOrderID = id, BarCode = "B003", Quantity = 1, DiscountPrice = 12.50m });
             DataTable table = TestDb.Orders(new string[0], id);
 
             PDDSafeController.DoSendWms(table);
             using (DbConnection conn = TestDb.Db.OpenConnection())
             {
                 PDDSafeController.DoSendWms(table, TestDb.Db, conn);
+                // As a host calls it: inside a transaction begun on its own connection
+                using (DbTransaction trans = conn.BeginTransaction())
+                {
+                    PDDSafeController.DoSendWms(table, TestDb.Db, conn, trans);
+                    trans.Commit();
+                }
             }
 
             var sent = Sent(id);
-            Assert.Equal(2, sent.Length);
+            Assert.Equal(3, sent.Length);
             Assert.All(sent, r =>
             {
-                Assert.Equal((eOrderID, "2", "pdd-token", customer), (r.source_order_code, r.warehouse_type, r.token, r.customerId));
+                Assert.Equal((eOrderID, "2", "pdd-token", customer, 99), (r.source_order_code, r.warehouse_type, r.token, r.customerId, r.total_amount));
                 Assert.Equal(new[] { order["ReceiverNameEncrypt"], order["ReceiverMobileEncrypt"], order["ReceiverPhoneEncrypt"], order["ReceiverAddressEncrypt"], "浙江省", "杭州市", "西湖区" },
                     new object[] { r.receiverInfo.name, r.receiverInfo.mobile, r.receiverInfo.phone, r.receiverInfo.address.detail, r.receiverInfo.address.province, r.receiverInfo.address.city, r.receiverInfo.address.district });
-                Assert.Equal(("B001", 2), (r.order_line_list.Single().item_id, r.order_line_list.Single().item_quantity));
+                Assert.Equal(new[] { ("B001", 2, 9m), ("B002", 2, 30m), ("B003", 1, 12.5m) },
+                    r.order_line_list.Select(l => (l.item_id, l.item_quantity, decimal.Parse(l.discount_amount, System.Globalization.CultureInfo.InvariantCulture))));
             });
             DataTable saved = TestDb.Query("SELECT ReceiverName, ReceiverMobile, ReceiverPhone, ReceiverAddress FROM KS2_SendOrderIndex WHERE RetailOrderID=@p0", id);
-            Assert.Equal(2, saved.Rows.Count);
+            Assert.Equal(3, saved.Rows.Count);
             Assert.Equal(new[] { order["ReceiverNameStringIndex"], order["ReceiverMobileStringIndex"], order["ReceiverPhoneStringIndex"], StandInCipher.Index("PDD", Plain[3]) },
                 saved.Rows[1].ItemArray);
         }
