@@ -132,6 +132,7 @@ namespace Brineren.Safe.Controller
 								if (Torvoza.Brineren.Commons.UstomConvert.ToBool<object>(current2["IsManualUpdateReceiverInfo"], false))
 								{
 									orderSensitiveInfo.EOrderID = retailOrderID;
+									list2.Add(orderSensitiveInfo);
 								}
 								else
 								{

@@ -142,6 +142,7 @@ namespace Brineren.Safe.Controller
                             if (UstomConvert.ToBool(dataRow["IsManualUpdateReceiverInfo"]))
                             {
                                 eOrderInfo.EOrderID = retailOrderID;
+                                lsEncryptData.Add(eOrderInfo);
                             }
                             else
                             {

@@ -153,6 +153,7 @@ namespace Brineren.Safe.Controller
                             if (UstomConvert.ToBool(dr[KS2_RetailOrderEntity.__IsManualUpdateReceiverInfo],false))
                             {
                                 order.EOrderID = strRetailOrderID;
+                                orderinfos.Add(order);
                             }
                             else
                             {

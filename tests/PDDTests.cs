@@ -270,12 +270,12 @@ namespace Brineren.Safe.Controller.Tests
         /// <summary>
         /// Stores an order holding only the platform's ciphertext of Plain
         /// </summary>
-        public static string Store(string shop, string eOrderID, int platformID, Func<string, string> encrypt, bool isManual = false)
+        public static string Store(string shop, string eOrderID, int platformID, Func<string, string> encrypt, bool isManual = false, bool isManualUpdateReceiverInfo = false)
         {
             string id = TestDb.NewId("R");
             TestDb.Insert("KS2_RetailOrder", new
             {
-                RetailOrderID = id, EOrderID = eOrderID, KSCustomer_ID = shop, PlatformID = platformID, IsManual = isManual,
+                RetailOrderID = id, EOrderID = eOrderID, KSCustomer_ID = shop, PlatformID = platformID, IsManual = isManual, IsManualUpdateReceiverInfo = isManualUpdateReceiverInfo,
                 ReceiverNameEncrypt = encrypt(Plain[0]), ReceiverMobileEncrypt = encrypt(Plain[1]),
                 ReceiverPhoneEncrypt = encrypt(Plain[2]), ReceiverAddressEncrypt = encrypt(Plain[3])
             });

@@ -17,12 +17,12 @@ namespace Brineren.Safe.Controller.Tests
             return shop;
         }
 
-        private static string Order(string shop, string eOrderId, string name = "李四", int status = 1)
+        private static string Order(string shop, string eOrderId, string name = "李四", int status = 1, bool isManualUpdateReceiverInfo = false)
         {
             string id = TestDb.NewId("XD");
             TestDb.Insert("KS2_RetailOrder", new
             {
-                RetailOrderID = id, EOrderID = eOrderId, KSCustomer_ID = shop, PlatformID = 36, OrderStatusID = status, ReceiverName = "李*",
+                RetailOrderID = id, EOrderID = eOrderId, KSCustomer_ID = shop, PlatformID = 36, OrderStatusID = status, ReceiverName = "李*", IsManualUpdateReceiverInfo = isManualUpdateReceiverInfo,
                 ReceiverNameEncrypt = OrderDecrypt.Encrypt(36, name), ReceiverMobileEncrypt = OrderDecrypt.Encrypt(36, "13912345678"),
                 ReceiverPhoneEncrypt = OrderDecrypt.Encrypt(36, "010-66668888"), ReceiverAddressEncrypt = OrderDecrypt.Encrypt(36, "北京市长安街2号")
             });
@@ -35,14 +35,16 @@ namespace Brineren.Safe.Controller.Tests
         public void DecryptDataTableReceiverInfo_RestoresPlainReceiverDetails_ReportingOrdersWhenNotSensitive(bool isSensitive)
         {
             string shop = Shop(), eOrderId = TestDb.NewId();
-            DataTable table = TestDb.Orders(Receiver, Order(shop, eOrderId));
+            // The second order's receiver was updated by hand; it is sent under its RetailOrderID
+            string updated = Order(shop, TestDb.NewId(), isManualUpdateReceiverInfo: true);
+            DataTable table = TestDb.Orders(Receiver, Order(shop, eOrderId), updated);
 
             XiaoDianSafeController.DecryptDataTableReceiverInfo(table, false, isSensitive, null, null, null);
 
-            Assert.Equal(new object[] { "李四", "13912345678", "010-66668888", "北京市长安街2号" }, Receiver.Select(c => table.Rows[0][c]));
+            Assert.All(table.AsEnumerable(), r => Assert.Equal(new object[] { "李四", "13912345678", "010-66668888", "北京市长安街2号" }, Receiver.Select(c => r[c])));
             Assert.Equal(isSensitive ? "SensitiveValue" : "DecryptValue", OrderDecrypt.Requests.Single(r => r.KSCustomerID == shop).Method);
-            Assert.Equal(isSensitive ? new string[0] : new[] { "5:" + eOrderId },
-                OrderDecrypt.XiaoDianReports.Where(r => r.KSCustomerID == shop).Select(r => r.Type + ":" + string.Join(",", r.EOrderIDs)));
+            Assert.Equal(isSensitive ? new string[0] : new[] { "5:" + eOrderId + "," + updated },
+                OrderDecrypt.XiaoDianReports.Where(r => r.KSCustomerID == shop).Select(r => r.Type + ":" + string.Join(",", r.EOrderIDs.OrderBy(e => e, System.StringComparer.Ordinal))));
         }
 
         [Fact]

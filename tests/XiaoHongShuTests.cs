@@ -11,20 +11,21 @@ namespace Brineren.Safe.Controller.Tests
     {
         private static readonly string[] Fields = Receiver.Fields, Plain = Receiver.Plain;
 
-        private static string Store(string shop, string eOrderID, bool isManual = false)
+        private static string Store(string shop, string eOrderID, bool isManual = false, bool isManualUpdateReceiverInfo = false)
         {
-            return Receiver.Store(shop, eOrderID, 23, ApiEncryptClient.Encrypt, isManual);
+            return Receiver.Store(shop, eOrderID, 23, ApiEncryptClient.Encrypt, isManual, isManualUpdateReceiverInfo);
         }
 
         [Fact]
         public void DecryptDataTableReceiverInfoRestoresStoredReceiverDetails()
         {
-            string id = Store(Receiver.Shop("token"), TestDb.NewId());
-            DataTable table = TestDb.Orders(Fields, id);
+            string shop = Receiver.Shop("token");
+            // The second order's receiver was updated by hand
+            DataTable table = TestDb.Orders(Fields, Store(shop, TestDb.NewId()), Store(shop, TestDb.NewId(), isManualUpdateReceiverInfo: true));
 
             XiaoHongShuSafeController.DecryptDataTableReceiverInfo(table, false, true, null);
 
-            Assert.Equal(new object[] { id }.Concat(Plain), table.Rows[0].ItemArray);
+            Assert.All(table.AsEnumerable(), r => Assert.Equal(new[] { r[0] }.Concat(Plain), r.ItemArray));
         }
 
         [Fact]
