@@ -221,9 +221,9 @@ namespace Brineren.Safe.Controller
 					string AppKey = ConvertService.ConvertToString(group.First()["AppKey"]);
 					string AppSecret = ConvertService.ConvertToString(group.First()["AppSecret"]);
 					string Seller_Number = ConvertService.ConvertToString(group.First()["SellerNo"]);
-					// With pairs null the first term is false and only the group's
-					// KS2_JDAlwaysDecryptMobile setting decides whether mobile lookup runs.
-					bool needDecrypt = ConvertService.ConvertToBool(pairs?["IsDecryptMobile"]) || ConvertService.ConvertToBool(group.First()["KS2_JDAlwaysDecryptMobile"]);
+					// With pairs null or without IsDecryptMobile the first term is false and only the
+					// group's KS2_JDAlwaysDecryptMobile setting decides whether mobile lookup runs.
+					bool needDecrypt = ConvertService.ConvertToBool(pairs?.GetValueOrDefault("IsDecryptMobile")) || ConvertService.ConvertToBool(group.First()["KS2_JDAlwaysDecryptMobile"]);
 					lsOrders = new List<string>();
 					lsGetDecryptRsp = new List<orderSensitiveInfo>();
 					List<long> lsMobileOrders = new List<long>();
@@ -398,12 +398,13 @@ namespace Brineren.Safe.Controller
 							List<orderSensitiveInfo> retListMobile = orderDecrypt.GetMobileList(orderList, AppKey, AppSecret, sessionKey, Seller_Number);
 							retListMobile.ForEach(x =>
 							{
-								// Results come back keyed by the numeric order number; it is
-								// replaced with the row's EOrderID (the first key with that value)
-								// so SetReceiverInfo can match on EOrderID.
-								if (newMoblieKey.Values.Contains(ConvertService.ConvertToInt64(x.orders_no)))
+								// Results come back keyed by the numeric order number; each row
+								// EOrderID sent under that number (split orders share one) takes it
+								// in turn and gets the result, matched on EOrderID.
+								foreach (string key in newMoblieKey.Where(s => s.Value == ConvertService.ConvertToInt64(x.orders_no)).Select(s => s.Key).ToList())
 								{
-									x.orders_no = newMoblieKey.FirstOrDefault(s => s.Value == ConvertService.ConvertToInt64(x.orders_no)).Key;
+									x.orders_no = key;
+									SetReceiverInfo(group, new List<orderSensitiveInfo> { x }, "EOrderID", true);
 								}
 							});
 							// isNew restricts phone and mobile updates to rows whose encrypted

@@ -123,11 +123,32 @@ namespace Brineren.Safe.Controller.Tests
             string on = TestDb.NewId("JD"), off = TestDb.NewId("JD");
             OrderDecrypt.Orders[Order(withOption, on, _mobileForm)] = new orderSensitiveInfo { receiver_mobile = "13700000003" };
             OrderDecrypt.Orders[Order(without, off, _mobileForm)] = new orderSensitiveInfo { receiver_mobile = "13700000004" };
-            DataTable table = Caller(on, off);
+            DataTable table = Caller(on, off), withPairs = Caller(on, off);
 
             SafeController.DecryptDataTableReceiverInfo(table);
+            // Pairs without IsDecryptMobile leave the decision to the option as well
+            SafeController.DecryptDataTableReceiverInfo(withPairs, false, null, null, null, new Dictionary<string, object>());
 
             Assert.Equal(new object[] { "13700000003", DBNull.Value }, table.AsEnumerable().Select(r => r["ReceiverMobile"]));
+            Assert.Equal(new object[] { "13700000003", DBNull.Value }, withPairs.AsEnumerable().Select(r => r["ReceiverMobile"]));
+        }
+
+        [Fact]
+        public void SplitOrdersThatShareAnOrderNumberAllGetTheLookedUpMobile()
+        {
+            string shop = Shop(), original = TestDb.NewId();
+            string[] ids = { TestDb.NewId("JD"), TestDb.NewId("JD") };
+            foreach (string id in ids)
+            {
+                // Each part has its own EOrderID and names the original order in OldEOrderID
+                TestDb.Insert("KS2_RetailOrder", new { RetailOrderID = id, EOrderID = id + "S", OldEOrderID = original, OrderType = 1, IsSplit = 1, KSCustomer_ID = shop, PlatformID = 2, ReceiverMobileEncrypt = _mobileForm });
+            }
+            OrderDecrypt.Orders[original] = new orderSensitiveInfo { receiver_mobile = "13700000005" };
+            DataTable table = Caller(ids);
+
+            SafeController.DecryptDataTableReceiverInfo(table, false, null, null, null, new Dictionary<string, object> { { "IsDecryptMobile", true } });
+
+            Assert.Equal(new object[] { "13700000005", "13700000005" }, table.AsEnumerable().Select(r => r["ReceiverMobile"]));
         }
 
         [Fact]
