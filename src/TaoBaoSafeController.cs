@@ -380,11 +380,11 @@ namespace Brineren.Safe.Controller
                                                     var eOrderID = ConvertService.ConvertToInt64(item.EOrderId);
                                                     if (eOrderID == 0)
                                                     {
-                                                        break;
+                                                        continue;
                                                     }
                                                     if (item.IsManualUpdateReceiverInfo && (item.OrderType == (int)Brineren.Tool.Enumre.EnumKS2OrderType.EditSplit || item.IsSplit))
                                                     {
-                                                        break;
+                                                        continue;
                                                     }
                                                     //如果通过剩余的OAID进行解密，由于这些OAID不是淘宝提供的，就只能先去解密获取OAID
                                                     //外层的oaid获取不加任何场景
@@ -450,11 +450,11 @@ namespace Brineren.Safe.Controller
                                             var eOrderID = ConvertService.ConvertToInt64(item.EOrderId);
                                             if (eOrderID == 0)
                                             {
-                                                break;
+                                                continue;
                                             }
                                             if (item.IsManualUpdateReceiverInfo && (item.OrderType == (int)Brineren.Tool.Enumre.EnumKS2OrderType.EditSplit || item.IsSplit))
                                             {
-                                                break;
+                                                continue;
                                             }
                                             //如果通过剩余的OAID进行解密，由于这些OAID不是淘宝提供的，就只能先去解密获取OAID
                                             //外层的oaid获取不加任何场景

@@ -100,17 +100,38 @@ namespace Brineren.Safe.Controller.Tests
         [Fact]
         public void OaidDecryptionLooksUpTradesAndRetriesErrorOrdersBeforeFieldDecryption()
         {
-            string shop = Shop();
-            string noOaid = TestDb.NewId("TB"), staleOaid = TestDb.NewId("TB"), unknown = TestDb.NewId("TB");
+            string shop = Shop(), id = TestDb.NewId("TB");
+            // In this order: an order whose number is not numeric, so no trade is looked up for it
+            string zeroId = id + "-0", noOaid = id + "-1", staleOaid = id + "-2", unknown = id + "-3";
+            Order(shop, zeroId, "E" + TestDb.NewId(), "unknown-" + zeroId);
             Order(shop, noOaid, Trade("oaid-" + noOaid, "收件人甲", "13800000011").ToString());
             Order(shop, staleOaid, Trade("oaid-" + staleOaid, "收件人乙", "13800000012").ToString(), "stale-" + staleOaid);
             Order(shop, unknown, TestDb.NewId(), "unknown-" + unknown);
 
-            DataTable result = TaoBaoSafeController.DecryptReceiverInfo(TestDb.Orders(new string[0], noOaid, staleOaid, unknown), null, null, null);
+            DataTable result = TaoBaoSafeController.DecryptReceiverInfo(TestDb.Orders(new string[0], zeroId, noOaid, staleOaid, unknown), null, null, null);
 
             Assert.Equal(new object[] { "收件人甲", "13800000011" }, new[] { Row(result, noOaid)["ReceiverName"], Row(result, noOaid)["ReceiverMobile"] });
             Assert.Equal(new object[] { "收件人乙", "13800000012" }, new[] { Row(result, staleOaid)["ReceiverName"], Row(result, staleOaid)["ReceiverMobile"] });
             Assert.Equal(new object[] { "字段姓名", DBNull.Value }, new[] { Row(result, unknown)["ReceiverName"], Row(result, unknown)["ReceiverMobile"] });
+        }
+
+        [Fact]
+        public void AFullBatchOfTwentyRetriesEveryErrorOrderPastAManuallyEditedSplitOrder()
+        {
+            string shop = Shop(), id = TestDb.NewId("TB");
+            string[] ids = Enumerable.Range(0, 20).Select(i => id + "-" + i.ToString("00")).ToArray();
+            // In this order: a split order whose receiver was edited by hand, an order with a stale OAID, and 18 without trades
+            TestDb.Insert("KS2_RetailOrder", new { RetailOrderID = ids[0], EOrderID = TestDb.NewId(), KSCustomer_ID = shop, PlatformID = 1, IsSplit = 1, IsManualUpdateReceiverInfo = 1, ReceiverNameEncrypt = SecurityClient.Encrypt("字段姓名", "simple") });
+            Order(shop, ids[1], Trade("oaid-" + ids[1], "收件人乙", "13800000012").ToString(), "stale-" + ids[1]);
+            foreach (string other in ids.Skip(2))
+            {
+                Order(shop, other, TestDb.NewId());
+            }
+
+            DataTable result = TaoBaoSafeController.DecryptReceiverInfo(TestDb.Orders(new string[0], ids), null, null, null);
+
+            Assert.Equal(new object[] { "收件人乙", "13800000012" }, new[] { Row(result, ids[1])["ReceiverName"], Row(result, ids[1])["ReceiverMobile"] });
+            Assert.Equal(new object[] { "字段姓名", DBNull.Value }, new[] { Row(result, ids[0])["ReceiverName"], Row(result, ids[0])["ReceiverMobile"] });
         }
 
         [Fact]
