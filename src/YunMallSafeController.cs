@@ -375,18 +375,22 @@ namespace Brineren.Safe.Controller
                 {
                     if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(dr["ReceiverNameStringIndex"])))
                     {
+                        orinalRetaiOrderDr["ReceiverNameEncrypt"] = dr["ReceiverNameEncrypt"];
                         orinalRetaiOrderDr["ReceiverNameStringIndex"] = dr["ReceiverNameStringIndex"];
                     }
                     if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(dr["ReceiverMobileStringIndex"])))
                     {
+                        orinalRetaiOrderDr["ReceiverMobileEncrypt"] = dr["ReceiverMobileEncrypt"];
                         orinalRetaiOrderDr["ReceiverMobileStringIndex"] = dr["ReceiverMobileStringIndex"];
                     }
                     if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(dr["ReceiverPhoneStringIndex"])))
                     {
+                        orinalRetaiOrderDr["ReceiverPhoneEncrypt"] = dr["ReceiverPhoneEncrypt"];
                         orinalRetaiOrderDr["ReceiverPhoneStringIndex"] = dr["ReceiverPhoneStringIndex"];
                     }
                     if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(dr["ReceiverAddressStringIndex"])))
                     {
+                        orinalRetaiOrderDr["ReceiverAddressEncrypt"] = dr["ReceiverAddressEncrypt"];
                         orinalRetaiOrderDr["ReceiverAddressStringIndex"] = dr["ReceiverAddressStringIndex"];
                     }
                 }

@@ -88,7 +88,7 @@ namespace Brineren.Safe.Controller.Tests
         }
 
         [Fact]
-        public void EncryptReceiverInfo_CopiesTheCiphertextBackIntoTheStringIndexColumnsOnly()
+        public void EncryptReceiverInfo_CopiesTheCiphertextBackIntoTheEncryptAndStringIndexColumns()
         {
             DataTable table = TestDb.Orders(Receiver, TestDb.NewId("YM"));
             table.Rows[0].ItemArray = new object[] { table.Rows[0][0] }.Concat(Plain).ToArray();
@@ -96,7 +96,7 @@ namespace Brineren.Safe.Controller.Tests
             YunMallSafeController.EncryptReceiverInfo(TestDb.NewId("YMC"), table);
 
             Assert.Equal(Enumerable.Range(0, 4).Select(Cipher), Receiver.Select(c => table.Rows[0][c + "StringIndex"]));
-            Assert.All(Receiver, c => Assert.Equal(DBNull.Value, table.Rows[0][c + "Encrypt"]));
+            Assert.Equal(Enumerable.Range(0, 4).Select(Cipher), Receiver.Select(c => table.Rows[0][c + "Encrypt"]));
         }
 
         [Theory]
