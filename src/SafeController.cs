@@ -106,8 +106,8 @@ namespace Brineren.Safe.Controller
 			// one, every row goes on to the database load.
 			if (retailOrderData.Columns.Contains("PlatformID"))
 			{
-				DataRow[] jab = retailOrderData.Select("PlatformID='" + JingDongPlatformID.ToString() + "'");
-				if (jab.Length == 0)
+				DataRow[] jingDongRows = retailOrderData.Select("PlatformID='" + JingDongPlatformID.ToString() + "'");
+				if (jingDongRows.Length == 0)
 				{
 					return;
 				}
@@ -185,7 +185,7 @@ namespace Brineren.Safe.Controller
 				dataTable = orderSafeProcess.GetOrderEncryptInfo(retailOrderData);
 			}
 
-			#region File:京东解密受理单信息（受理信息越多，解密越慢，重新组织订单解密请求提高解密效率）
+			#region 京东解密受理单信息（受理信息越多，解密越慢，重新组织订单解密请求提高解密效率）
 			if (dataTable != null && dataTable.Rows.Count > 0)
 			{
 				List<string> lsOrders;
@@ -229,7 +229,7 @@ namespace Brineren.Safe.Controller
 					List<long> lsMobileOrders = new List<long>();
 					// Maps each row's EOrderID to the numeric order number sent in the mobile
 					// lookup, so that results can be matched back to rows.
-					Dictionary<string, long> newMoblieKey = new Dictionary<string, long>();
+					Dictionary<string, long> newMobileKey = new Dictionary<string, long>();
 					#region 组织需要的解密数据信息
 					foreach (DataRow drGroup in group)
 					{
@@ -244,7 +244,7 @@ namespace Brineren.Safe.Controller
 						isorderDecrypt = false;
 						// Set when a mobile or phone value is not recognised as encrypted but its
 						// trimmed length is 70; such rows go to the mobile lookup.
-						bool bll = false;
+						bool needMobileLookup = false;
 						if (!string.IsNullOrWhiteSpace(strReceiverNameEncrypt))
 						{
 							if (TDEClient.isEncryptData(strReceiverNameEncrypt))
@@ -262,7 +262,7 @@ namespace Brineren.Safe.Controller
 							}
 							else if (strReceiverMobileEncrypt.Trim().Length == 70)
 							{
-								bll = true;
+								needMobileLookup = true;
 							}
 						}
 						if (!string.IsNullOrWhiteSpace(strReceiverPhoneEncrypt))
@@ -274,7 +274,7 @@ namespace Brineren.Safe.Controller
 							}
 							else if (strReceiverPhoneEncrypt.Trim().Length == 70)
 							{
-								bll = true;
+								needMobileLookup = true;
 							}
 						}
 						if (!string.IsNullOrWhiteSpace(strReceiverAddressEncrypt))
@@ -315,17 +315,17 @@ namespace Brineren.Safe.Controller
 								lsOrders.Add(drGroup["EOrderID"].ToString());
 							}
 						}
-						if (bll)
+						if (needMobileLookup)
 						{
 							bool isSplit = ConvertService.ConvertToBool(drGroup["IsSplit"]);
 							int orderType = ConvertService.ConvertToInt(drGroup["OrderType"]);
 							// For OrderType 1 with an OldEOrderID, the first part of OldEOrderID
 							// is the order number to ask about.
-							if (orderType == 1 && !string.IsNullOrEmpty(drGroup["OldEOrderID"]?.ToString()))
+							if (orderType == (int)Tool.Enumre.EnumKS2OrderType.EditSplit && !string.IsNullOrEmpty(drGroup["OldEOrderID"]?.ToString()))
 							{
 								strEOrderID = drGroup["OldEOrderID"].ToString().Split(',')[0];
 							}
-							else if (isSplit && orderType == 1 && string.IsNullOrEmpty(drGroup["OldEOrderID"]?.ToString()))
+							else if (isSplit && orderType == (int)Tool.Enumre.EnumKS2OrderType.EditSplit && string.IsNullOrEmpty(drGroup["OldEOrderID"]?.ToString()))
 							{
 								string eoriginal = string.Empty;
 								// Single quotes are doubled because the ID is placed inside a SQL
@@ -368,7 +368,7 @@ namespace Brineren.Safe.Controller
 							}
 							// If the same EOrderID appears twice, the later row's number
 							// overwrites the earlier entry.
-							newMoblieKey[drGroup["EOrderID"].ToString()] = ConvertService.ConvertToInt64(strEOrderID);
+							newMobileKey[drGroup["EOrderID"].ToString()] = ConvertService.ConvertToInt64(strEOrderID);
 							lsMobileOrders.Add(ConvertService.ConvertToInt64(strEOrderID));
 						}
 					}
@@ -401,7 +401,7 @@ namespace Brineren.Safe.Controller
 								// Results come back keyed by the numeric order number; each row
 								// EOrderID sent under that number (split orders share one) takes it
 								// in turn and gets the result, matched on EOrderID.
-								foreach (string key in newMoblieKey.Where(s => s.Value == ConvertService.ConvertToInt64(x.orders_no)).Select(s => s.Key).ToList())
+								foreach (string key in newMobileKey.Where(s => s.Value == ConvertService.ConvertToInt64(x.orders_no)).Select(s => s.Key).ToList())
 								{
 									x.orders_no = key;
 									SetReceiverInfo(group, new List<orderSensitiveInfo> { x }, "EOrderID", true);
@@ -433,36 +433,36 @@ namespace Brineren.Safe.Controller
 			foreach (DataRow dr in groupOrder)
 			{
 				string strEOrderID = dr[ColumnName].ToString();
-				orderSensitiveInfo retList = lsGetDecryptRsp.Find(a => a.orders_no.Trim() == strEOrderID.Trim());
-				if (retList != null)
+				orderSensitiveInfo decryptInfo = lsGetDecryptRsp.Find(a => a.orders_no.Trim() == strEOrderID.Trim());
+				if (decryptInfo != null)
 				{
-					if (!string.IsNullOrWhiteSpace(retList.receiver_address))
+					if (!string.IsNullOrWhiteSpace(decryptInfo.receiver_address))
 					{
-						dr["ReceiverAddress"] = retList.receiver_address;
+						dr["ReceiverAddress"] = decryptInfo.receiver_address;
 					}
 
-					if (!string.IsNullOrWhiteSpace(retList.receiver_name))
+					if (!string.IsNullOrWhiteSpace(decryptInfo.receiver_name))
 					{
-						dr["ReceiverName"] = retList.receiver_name;
+						dr["ReceiverName"] = decryptInfo.receiver_name;
 					}
 
-					if (!string.IsNullOrWhiteSpace(retList.receiver_telephone))
+					if (!string.IsNullOrWhiteSpace(decryptInfo.receiver_telephone))
 					{
 						string strReceiverPhoneEncrypt = dr["ReceiverPhoneEncrypt"].ToString();
 						// Without isNew the value is always written; with it, only when the
 						// encrypted column has trimmed length 70.
 						if ((isNew && strReceiverPhoneEncrypt.Trim().Length == 70) || !isNew)
 						{
-							dr["ReceiverPhone"] = retList.receiver_telephone;
+							dr["ReceiverPhone"] = decryptInfo.receiver_telephone;
 						}
 					}
 
-					if (!string.IsNullOrWhiteSpace(retList.receiver_mobile))
+					if (!string.IsNullOrWhiteSpace(decryptInfo.receiver_mobile))
 					{
 						string strReceiverMobileEncrypt = dr["ReceiverMobileEncrypt"].ToString();
 						if ((isNew && strReceiverMobileEncrypt.Trim().Length == 70) || !isNew)
 						{
-							dr["ReceiverMobile"] = retList.receiver_mobile;
+							dr["ReceiverMobile"] = decryptInfo.receiver_mobile;
 						}
 					}
 
