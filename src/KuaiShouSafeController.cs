@@ -40,8 +40,8 @@ namespace Brineren.Safe.Controller
 			// exists and no row carries this platform.
 			if (retailOrderData.Columns.Contains("PlatformID"))
 			{
-				DataRow[] jab = retailOrderData.Select("PlatformID='" + PlatformID.ToString() + "'");
-				if (jab.Length == 0)
+				DataRow[] kuaiShouRows = retailOrderData.Select("PlatformID='" + PlatformID.ToString() + "'");
+				if (kuaiShouRows.Length == 0)
 				{
 					return;
 				}
@@ -270,24 +270,24 @@ namespace Brineren.Safe.Controller
 			{
 				string strRetailOrderID = ConvertService.ConvertToString(dr["RetailOrderID"]);
 				// Only the first caller row with the same RetailOrderID receives the indexes.
-				DataRow df = retailOrderData.AsEnumerable().FirstOrDefault(a => ConvertService.ConvertToString(a["RetailOrderID"]) == strRetailOrderID);
-				if (df != null)
+				DataRow drOld = retailOrderData.AsEnumerable().FirstOrDefault(a => ConvertService.ConvertToString(a["RetailOrderID"]) == strRetailOrderID);
+				if (drOld != null)
 				{
 					if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(dr["ReceiverNameStringIndex"])))
 					{
-						df["ReceiverNameStringIndex"] = dr["ReceiverNameStringIndex"];
+						drOld["ReceiverNameStringIndex"] = dr["ReceiverNameStringIndex"];
 					}
 					if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(dr["ReceiverMobileStringIndex"])))
 					{
-						df["ReceiverMobileStringIndex"] = dr["ReceiverMobileStringIndex"];
+						drOld["ReceiverMobileStringIndex"] = dr["ReceiverMobileStringIndex"];
 					}
 					if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(dr["ReceiverPhoneStringIndex"])))
 					{
-						df["ReceiverPhoneStringIndex"] = dr["ReceiverPhoneStringIndex"];
+						drOld["ReceiverPhoneStringIndex"] = dr["ReceiverPhoneStringIndex"];
 					}
 					if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(dr["ReceiverAddressStringIndex"])))
 					{
-						df["ReceiverAddressStringIndex"] = dr["ReceiverAddressStringIndex"];
+						drOld["ReceiverAddressStringIndex"] = dr["ReceiverAddressStringIndex"];
 					}
 				}
 			}
@@ -305,27 +305,27 @@ namespace Brineren.Safe.Controller
 			foreach (DataRow dr in groupOrder)
 			{
 				string strOrderNo = dr[ColumnName].ToString();
-				orderSensitiveInfo retList = lsGetDecryptRsp.Find(a => a.OrderNo.Trim() == strOrderNo.Trim());
-				if (retList != null)
+				orderSensitiveInfo decryptInfo = lsGetDecryptRsp.Find(a => a.OrderNo.Trim() == strOrderNo.Trim());
+				if (decryptInfo != null)
 				{
-					if (!string.IsNullOrWhiteSpace(retList.ReceiverAddress))
+					if (!string.IsNullOrWhiteSpace(decryptInfo.ReceiverAddress))
 					{
-						dr["ReceiverAddress"] = retList.ReceiverAddress;
+						dr["ReceiverAddress"] = decryptInfo.ReceiverAddress;
 					}
 
-					if (!string.IsNullOrWhiteSpace(retList.ReceiverName))
+					if (!string.IsNullOrWhiteSpace(decryptInfo.ReceiverName))
 					{
-						dr["ReceiverName"] = retList.ReceiverName;
+						dr["ReceiverName"] = decryptInfo.ReceiverName;
 					}
 
-					if (!string.IsNullOrWhiteSpace(retList.ReceiverPhone))
+					if (!string.IsNullOrWhiteSpace(decryptInfo.ReceiverPhone))
 					{
-						dr["ReceiverPhone"] = retList.ReceiverPhone;
+						dr["ReceiverPhone"] = decryptInfo.ReceiverPhone;
 					}
 
-					if (!string.IsNullOrWhiteSpace(retList.ReceiverMobile))
+					if (!string.IsNullOrWhiteSpace(decryptInfo.ReceiverMobile))
 					{
-						dr["ReceiverMobile"] = retList.ReceiverMobile;
+						dr["ReceiverMobile"] = decryptInfo.ReceiverMobile;
 					}
 				}
 			}
@@ -341,27 +341,27 @@ namespace Brineren.Safe.Controller
 			foreach (DataRow dr in dtOrder.Rows)
 			{
 				string strEOrderID = dr["RetailOrderID"].ToString();
-				orderSensitiveInfo retList = lsGetDecryptRsp.Find(a => a.OrderNo.Trim() == strEOrderID.Trim());
-				if (retList != null)
+				orderSensitiveInfo searchInfo = lsGetDecryptRsp.Find(a => a.OrderNo.Trim() == strEOrderID.Trim());
+				if (searchInfo != null)
 				{
-					if (!string.IsNullOrWhiteSpace(retList.ReceiverAddress))
+					if (!string.IsNullOrWhiteSpace(searchInfo.ReceiverAddress))
 					{
-						dr["ReceiverAddressStringIndex"] = retList.ReceiverAddress;
+						dr["ReceiverAddressStringIndex"] = searchInfo.ReceiverAddress;
 					}
 
-					if (!string.IsNullOrWhiteSpace(retList.ReceiverName))
+					if (!string.IsNullOrWhiteSpace(searchInfo.ReceiverName))
 					{
-						dr["ReceiverNameStringIndex"] = retList.ReceiverName;
+						dr["ReceiverNameStringIndex"] = searchInfo.ReceiverName;
 					}
 
-					if (!string.IsNullOrWhiteSpace(retList.ReceiverPhone))
+					if (!string.IsNullOrWhiteSpace(searchInfo.ReceiverPhone))
 					{
-						dr["ReceiverPhoneStringIndex"] = retList.ReceiverPhone;
+						dr["ReceiverPhoneStringIndex"] = searchInfo.ReceiverPhone;
 					}
 
-					if (!string.IsNullOrWhiteSpace(retList.ReceiverMobile))
+					if (!string.IsNullOrWhiteSpace(searchInfo.ReceiverMobile))
 					{
-						dr["ReceiverMobileStringIndex"] = retList.ReceiverMobile;
+						dr["ReceiverMobileStringIndex"] = searchInfo.ReceiverMobile;
 					}
 				}
 			}
