@@ -21,8 +21,8 @@ namespace Brineren.Safe.Controller
 		{
 			if (retailOrderData.Columns.Contains("PlatformID"))
 			{
-                DataRow[] array = retailOrderData.Select("PlatformID='" + AiKuCunSafeController.PlatformID + "'");
-				if (array.Length == 0)
+                DataRow[] aiKuCunRows = retailOrderData.Select("PlatformID='" + AiKuCunSafeController.PlatformID + "'");
+				if (aiKuCunRows.Length == 0)
 				{
 					return;
 				}
@@ -33,25 +33,25 @@ namespace Brineren.Safe.Controller
 				foreach (DataRow dataRow in dataTable.Rows)
 				{
 					string retailOrderID = CommonExtend.ConvertService.ConvertToString(dataRow["RetailOrderID"]);
-					DataRow[] array2 = retailOrderData.Select("RetailOrderID='" + retailOrderID + "'");
-					for (int i = 0; i < array2.Length; i++)
+					DataRow[] dataRows = retailOrderData.Select("RetailOrderID='" + retailOrderID + "'");
+					for (int i = 0; i < dataRows.Length; i++)
 					{
-						DataRow dataRow2 = array2[i];
+						DataRow retailOrderRow = dataRows[i];
 						if (retailOrderData.Columns.Contains("ReceiverName"))
 						{
-							dataRow2["ReceiverName"] = dataRow["ReceiverName"];
+							retailOrderRow["ReceiverName"] = dataRow["ReceiverName"];
 						}
 						if (retailOrderData.Columns.Contains("ReceiverMobile"))
 						{
-							dataRow2["ReceiverMobile"] = dataRow["ReceiverMobile"];
+							retailOrderRow["ReceiverMobile"] = dataRow["ReceiverMobile"];
 						}
 						if (retailOrderData.Columns.Contains("ReceiverPhone"))
 						{
-							dataRow2["ReceiverPhone"] = dataRow["ReceiverPhone"];
+							retailOrderRow["ReceiverPhone"] = dataRow["ReceiverPhone"];
 						}
 						if (retailOrderData.Columns.Contains("ReceiverAddress") && !notProcessAddress)
 						{
-							dataRow2["ReceiverAddress"] = dataRow["ReceiverAddress"];
+							retailOrderRow["ReceiverAddress"] = dataRow["ReceiverAddress"];
 						}
 					}
 				}
@@ -60,23 +60,23 @@ namespace Brineren.Safe.Controller
 
 		public static DataTable DecryptReceiverInfo(DataTable retailOrderData, Dictionary<string, object> para, Database db, DbConnection conn, DbTransaction trans)
 		{
-			KS2_OrderSafeProcess kS2_OrderSafeProcess = new KS2_OrderSafeProcess();
+			KS2_OrderSafeProcess orderSafeProcess = new KS2_OrderSafeProcess();
 			DataTable dataTable = new DataTable();
-			dataTable = ((db != null && conn != null) ? kS2_OrderSafeProcess.GetOrderEncryptInfo(retailOrderData, db, conn, trans) : kS2_OrderSafeProcess.GetOrderEncryptInfo(retailOrderData));
+			dataTable = ((db != null && conn != null) ? orderSafeProcess.GetOrderEncryptInfo(retailOrderData, db, conn, trans) : orderSafeProcess.GetOrderEncryptInfo(retailOrderData));
 			if (dataTable != null && dataTable.Rows.Count > 0)
 			{
 				EnumerableRowCollection<DataRow> source = dataTable.AsEnumerable();
-				IEnumerable<IGrouping<string, DataRow>> enumerable = from a in source
+				IEnumerable<IGrouping<string, DataRow>> query = from a in source
 				group a by CommonExtend.ConvertService.ConvertToString(a["KSCustomer_ID"]).Trim();
-				foreach (IGrouping<string, DataRow> current in enumerable)
+				foreach (IGrouping<string, DataRow> group in query)
 				{
-					if (string.IsNullOrWhiteSpace(current.Key))
+					if (string.IsNullOrWhiteSpace(group.Key))
 					{
 						continue;
 					}
-					if (CommonExtend.ConvertService.ConvertToInt(current.First<DataRow>()["PlatformID"]) == AiKuCunSafeController.PlatformID)
+					if (CommonExtend.ConvertService.ConvertToInt(group.First()["PlatformID"]) == AiKuCunSafeController.PlatformID)
 					{
-						DataRow apiInfo = kS2_OrderSafeProcess.GetApiInfo(current.Key);
+						DataRow apiInfo = orderSafeProcess.GetApiInfo(group.Key);
 						if (apiInfo == null)
 						{
 							throw new Exception("没有找到对应的店铺信息!");
@@ -85,63 +85,62 @@ namespace Brineren.Safe.Controller
 						string appSecret = apiInfo["AppSecret"].ToString();
 						string sellerNo = apiInfo["SellerNo"].ToString();
 						OrderDecrypt orderDecrypt = new OrderDecrypt(appKey, appSecret, sellerNo);
-						List<string> list = new List<string>();
-						List<orderSensitiveInfo> list2 = new List<orderSensitiveInfo>();
-						foreach (DataRow current2 in current)
+						List<orderSensitiveInfo> lsEncryptData = new List<orderSensitiveInfo>();
+						foreach (DataRow drGroup in group)
 						{
-							string str = current2["EOrderID"].ToString();
-							string retailOrderID = current2["RetailOrderID"].ToString();
-							string item = current2["ReceiverNameEncrypt"].ToString();
-							string item2 = current2["ReceiverMobileEncrypt"].ToString();
-							string item3 = current2["ReceiverPhoneEncrypt"].ToString();
-							string item4 = current2["ReceiverAddressEncrypt"].ToString();
-							bool flag = CommonExtend.ConvertService.ConvertToBool(current2["IsManual"]);
-							bool flag2 = false;
+							string strEOrderID = drGroup["EOrderID"].ToString();
+							string retailOrderID = drGroup["RetailOrderID"].ToString();
+							string strReceiverNameEncrypt = drGroup["ReceiverNameEncrypt"].ToString();
+							string strReceiverMobileEncrypt = drGroup["ReceiverMobileEncrypt"].ToString();
+							string strReceiverPhoneEncrypt = drGroup["ReceiverPhoneEncrypt"].ToString();
+							string strReceiverAddressEncrypt = drGroup["ReceiverAddressEncrypt"].ToString();
+							bool isManual = CommonExtend.ConvertService.ConvertToBool(drGroup["IsManual"]);
+							bool isorderDecrypt = false;
 							orderSensitiveInfo orderSensitiveInfo = new orderSensitiveInfo();
-							if (!string.IsNullOrWhiteSpace(item) && retailOrderData.Columns.Contains("ReceiverName") && AiKuCunSafeController.IsEncryptData(item))
+							if (!string.IsNullOrWhiteSpace(strReceiverNameEncrypt) && retailOrderData.Columns.Contains("ReceiverName") && AiKuCunSafeController.IsEncryptData(strReceiverNameEncrypt))
 							{
-								flag2 = true;
-								orderSensitiveInfo.ReceiverName = item;
+								isorderDecrypt = true;
+								orderSensitiveInfo.ReceiverName = strReceiverNameEncrypt;
 							}
-							if (!string.IsNullOrWhiteSpace(item2) && retailOrderData.Columns.Contains("ReceiverMobile") && AiKuCunSafeController.IsEncryptData(item2))
+							if (!string.IsNullOrWhiteSpace(strReceiverMobileEncrypt) && retailOrderData.Columns.Contains("ReceiverMobile") && AiKuCunSafeController.IsEncryptData(strReceiverMobileEncrypt))
 							{
-								flag2 = true;
-								orderSensitiveInfo.ReceiverMobile = item2;
+								isorderDecrypt = true;
+								orderSensitiveInfo.ReceiverMobile = strReceiverMobileEncrypt;
 							}
-							if (!string.IsNullOrWhiteSpace(item3) && retailOrderData.Columns.Contains("ReceiverPhone") && AiKuCunSafeController.IsEncryptData(item3))
+							if (!string.IsNullOrWhiteSpace(strReceiverPhoneEncrypt) && retailOrderData.Columns.Contains("ReceiverPhone") && AiKuCunSafeController.IsEncryptData(strReceiverPhoneEncrypt))
 							{
-								flag2 = true;
-								orderSensitiveInfo.ReceiverPhone = item3;
+								isorderDecrypt = true;
+								orderSensitiveInfo.ReceiverPhone = strReceiverPhoneEncrypt;
 							}
-							if (!string.IsNullOrWhiteSpace(item4) && retailOrderData.Columns.Contains("ReceiverAddress") && AiKuCunSafeController.IsEncryptData(item4))
+							if (!string.IsNullOrWhiteSpace(strReceiverAddressEncrypt) && retailOrderData.Columns.Contains("ReceiverAddress") && AiKuCunSafeController.IsEncryptData(strReceiverAddressEncrypt))
 							{
-								flag2 = true;
-								orderSensitiveInfo.ReceiverAddress = item4;
+								isorderDecrypt = true;
+								orderSensitiveInfo.ReceiverAddress = strReceiverAddressEncrypt;
 							}
-							if (flag2)
+							if (isorderDecrypt)
 							{
 								orderSensitiveInfo.OrderNo = retailOrderID;
-								if (Torvoza.Brineren.Commons.UstomConvert.ToInt32<object>(current2["OrderType"], 0) == 1 && !string.IsNullOrEmpty(current2["OldEOrderID"]?.ToString()))
+								if (UstomConvert.ToInt32(drGroup["OrderType"], 0) == (int)Enumre.EnumKS2OrderType.EditSplit && !string.IsNullOrEmpty(drGroup["OldEOrderID"]?.ToString()))
 								{
 									//当除了质保和补发 还存在变更类型订单时：因为变更类型的订单号会使用质保订单号 所以需要使用变更前的订单号进行解密
-									str = current2["OldEOrderID"].ToString().Split(',')[0];
+									strEOrderID = drGroup["OldEOrderID"].ToString().Split(',')[0];
 								}
-								var eOrderIDArray = str.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+								var eOrderIDArray = strEOrderID.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
 								//当为用户修改的补发单时：因为修改之后的补发单号在爱库存不存在 所以需要使用首次订单号进行解密
-								if (Torvoza.Brineren.Commons.UstomConvert.ToBool<object>(current2["IsManualUpdateReceiverInfo"], false))
+								if (UstomConvert.ToBool(drGroup["IsManualUpdateReceiverInfo"], false))
 								{
 									orderSensitiveInfo.EOrderID = retailOrderID;
-									list2.Add(orderSensitiveInfo);
+									lsEncryptData.Add(orderSensitiveInfo);
 								}
 								else
 								{
 									foreach (var eOrderID in eOrderIDArray)
 									{
 										if (string.IsNullOrWhiteSpace(eOrderID)) continue;
-										str = eOrderID;
+										strEOrderID = eOrderID;
 										//实际解密使用的平台订单号
-										current2["EOrderID"] = eOrderID;
+										drGroup["EOrderID"] = eOrderID;
 										string safeEOrderID = eOrderID.Replace("'", "''");
 										DataTable tableData = ((db != null && conn != null) ? Brineren.Tool.Tool.GetTableData(db, conn, trans, "KS2_RetailOrder", "TOP 1 *", " AND EOrderID='" + safeEOrderID + "' ", true) : Brineren.Tool.Tool.GetTableData("KS2_RetailOrder", "TOP 1 *", " AND EOrderID='" + safeEOrderID + "' ", true)).Tables[0];
 										if (tableData != null && tableData.Rows.Count > 0)
@@ -151,59 +150,59 @@ namespace Brineren.Safe.Controller
 											{
 												continue;
 											}
-											item = tableData.Rows[0]["ReceiverNameEncrypt"].ToString();
-											item2 = tableData.Rows[0]["ReceiverMobileEncrypt"].ToString();
-											item3 = tableData.Rows[0]["ReceiverPhoneEncrypt"].ToString();
-											item4 = tableData.Rows[0]["ReceiverAddressEncrypt"].ToString();
+											strReceiverNameEncrypt = tableData.Rows[0]["ReceiverNameEncrypt"].ToString();
+											strReceiverMobileEncrypt = tableData.Rows[0]["ReceiverMobileEncrypt"].ToString();
+											strReceiverPhoneEncrypt = tableData.Rows[0]["ReceiverPhoneEncrypt"].ToString();
+											strReceiverAddressEncrypt = tableData.Rows[0]["ReceiverAddressEncrypt"].ToString();
 											var oldEOrderID = tableData.Rows[0]["OldEOrderID"].ToString();
 											if (!string.IsNullOrEmpty(oldEOrderID))
 											{
 												if (!oldEOrderID.ToUpper().StartsWith("O") && !oldEOrderID.ToUpper().StartsWith("H"))
 												{
-													str = oldEOrderID;
+													strEOrderID = oldEOrderID;
 												}
 											}
-											if (!string.IsNullOrWhiteSpace(item) && retailOrderData.Columns.Contains("ReceiverName"))
+											if (!string.IsNullOrWhiteSpace(strReceiverNameEncrypt) && retailOrderData.Columns.Contains("ReceiverName"))
 											{
-												flag2 = true;
-												orderSensitiveInfo.ReceiverName = item;
+												isorderDecrypt = true;
+												orderSensitiveInfo.ReceiverName = strReceiverNameEncrypt;
 											}
-											if (!string.IsNullOrWhiteSpace(item2) && retailOrderData.Columns.Contains("ReceiverMobile"))
+											if (!string.IsNullOrWhiteSpace(strReceiverMobileEncrypt) && retailOrderData.Columns.Contains("ReceiverMobile"))
 											{
-												flag2 = true;
-												orderSensitiveInfo.ReceiverMobile = item2;
+												isorderDecrypt = true;
+												orderSensitiveInfo.ReceiverMobile = strReceiverMobileEncrypt;
 											}
-											if (!string.IsNullOrWhiteSpace(item3) && retailOrderData.Columns.Contains("ReceiverPhone"))
+											if (!string.IsNullOrWhiteSpace(strReceiverPhoneEncrypt) && retailOrderData.Columns.Contains("ReceiverPhone"))
 											{
-												flag2 = true;
-												orderSensitiveInfo.ReceiverPhone = item3;
+												isorderDecrypt = true;
+												orderSensitiveInfo.ReceiverPhone = strReceiverPhoneEncrypt;
 											}
-											if (!string.IsNullOrWhiteSpace(item4) && retailOrderData.Columns.Contains("ReceiverAddress"))
+											if (!string.IsNullOrWhiteSpace(strReceiverAddressEncrypt) && retailOrderData.Columns.Contains("ReceiverAddress"))
 											{
-												flag2 = true;
-												orderSensitiveInfo.ReceiverAddress = item4;
+												isorderDecrypt = true;
+												orderSensitiveInfo.ReceiverAddress = strReceiverAddressEncrypt;
 											}
-											if (!(str.ToUpper().StartsWith("O") || str.ToUpper().StartsWith("H")) && !flag)
+											if (!(strEOrderID.ToUpper().StartsWith("O") || strEOrderID.ToUpper().StartsWith("H")) && !isManual)
 											{
-												orderSensitiveInfo.EOrderID = str;
-												list2.Add(orderSensitiveInfo);
+												orderSensitiveInfo.EOrderID = strEOrderID;
+												lsEncryptData.Add(orderSensitiveInfo);
 												break;
 											}
 										}
 									}
 								}
 							}
-							if (list2.Count > 20)
+							if (lsEncryptData.Count > 20)
 							{
-								List<orderSensitiveInfo> orderDecryptValue = orderDecrypt.DecryptValue(list2);
-								AiKuCunSafeController.SetReceiverInfo(current, orderDecryptValue, "RetailOrderID");
-								list2.Clear();
+								List<orderSensitiveInfo> orderDecryptValue = orderDecrypt.DecryptValue(lsEncryptData);
+								AiKuCunSafeController.SetReceiverInfo(group, orderDecryptValue, "RetailOrderID");
+								lsEncryptData.Clear();
 							}
 						}
-						if (list2.Count > 0)
+						if (lsEncryptData.Count > 0)
 						{
-							List<orderSensitiveInfo> orderDecryptValue2 = orderDecrypt.DecryptValue(list2);
-							AiKuCunSafeController.SetReceiverInfo(current, orderDecryptValue2, "RetailOrderID");
+							List<orderSensitiveInfo> orderDecryptValue = orderDecrypt.DecryptValue(lsEncryptData);
+							AiKuCunSafeController.SetReceiverInfo(group, orderDecryptValue, "RetailOrderID");
 						}
 					}
 				}
@@ -278,15 +277,15 @@ namespace Brineren.Safe.Controller
 			}
 			if (list.Count > 0)
 			{
-				List<orderSensitiveInfo> sensitiveInfo2 = orderDecrypt.SearchValue(orderChannel, list);
-				AiKuCunSafeController.SetSearchInfo(dataTable, sensitiveInfo2);
+				List<orderSensitiveInfo> sensitiveInfo = orderDecrypt.SearchValue(orderChannel, list);
+				AiKuCunSafeController.SetSearchInfo(dataTable, sensitiveInfo);
 			}
 			foreach (DataRow dataRow2 in dataTable.Rows)
 			{
 				string strRetailOrderID = CommonExtend.ConvertService.ConvertToString(dataRow2["RetailOrderID"]);
 				DataRow dataRow3 = (from a in retailOrderData.AsEnumerable()
 				where CommonExtend.ConvertService.ConvertToString(a["RetailOrderID"]) == strRetailOrderID
-				select a).FirstOrDefault<DataRow>();
+				select a).FirstOrDefault();
 				if (dataRow3 != null)
 				{
 					if (!string.IsNullOrWhiteSpace(CommonExtend.ConvertService.ConvertToString(dataRow2["ReceiverNameStringIndex"])))
@@ -314,7 +313,7 @@ namespace Brineren.Safe.Controller
 			foreach (DataRow current in groupOrder)
 			{
 				string strOrderNo = current[ColumnName].ToString();
-				orderSensitiveInfo orderSensitiveInfo = lsGetDecryptRsp.Find((orderSensitiveInfo a) => a.OrderNo.Trim() == strOrderNo.Trim());
+				orderSensitiveInfo orderSensitiveInfo = lsGetDecryptRsp.Find(a => a.OrderNo.Trim() == strOrderNo.Trim());
 				if (orderSensitiveInfo != null)
 				{
 					if (!string.IsNullOrWhiteSpace(orderSensitiveInfo.ReceiverAddress))
@@ -342,7 +341,7 @@ namespace Brineren.Safe.Controller
 			foreach (DataRow current in dtOrder.Rows)
 			{
 				string strEOrderID = current["RetailOrderID"].ToString();
-				orderSensitiveInfo orderSensitiveInfo = lsGetDecryptRsp.Find((orderSensitiveInfo a) => a.OrderNo.Trim() == strEOrderID.Trim());
+				orderSensitiveInfo orderSensitiveInfo = lsGetDecryptRsp.Find(a => a.OrderNo.Trim() == strEOrderID.Trim());
 				if (orderSensitiveInfo != null)
 				{
 					if (!string.IsNullOrWhiteSpace(orderSensitiveInfo.ReceiverAddress))
