@@ -35,7 +35,7 @@ namespace Brineren.Safe.Controller
         /// client_id and target_client_id.
         /// </summary>
         private const string _pddAppKey = "YOUR_PDD_APP_KEY";
-        private const string _pddSecrec = "YOUR_PDD_APP_SECRET";
+        private const string _pddSecret = "YOUR_PDD_APP_SECRET";
         /// <summary>
         /// Decrypts through DecryptReceiverInfo, then copies receiver fields into retailOrderData;
         /// notProcessAddress true leaves ReceiverAddress untouched so only name, mobile and phone
@@ -109,7 +109,7 @@ namespace Brineren.Safe.Controller
             if (dtReceiverDataNoEncrypt != null && dtReceiverDataNoEncrypt.Rows.Count > 0)
             {
                 //业务处理
-                var OrderDecrypt = new OrderDecrypt();
+                var orderDecrypt = new OrderDecrypt();
                 IEnumerable<DataRow> rows = dtReceiverDataNoEncrypt.AsEnumerable();
                 // Rows are grouped by trimmed customer ID because each group is decrypted with a
                 // single session key, taken from its first row.
@@ -128,7 +128,6 @@ namespace Brineren.Safe.Controller
                     int iPlatformID = ConvertService.ConvertToInt(groupOrder.First()["PlatformID"]);
                     if (iPlatformID != 29) continue;
 
-                    List<string> listRetrailOrderID = new List<string>();
                     //参数设置
                     List<orderSensitiveInfo> paras = new List<orderSensitiveInfo>();
 
@@ -137,7 +136,6 @@ namespace Brineren.Safe.Controller
                     // caller's table, so fields the caller never reads are not sent.
                     foreach (DataRow orderDataRow in groupOrder)
                     {
-                        string strEOrderID = orderDataRow["EOrderID"].ToString();
                         string strRetailOrderID = orderDataRow["RetailOrderID"].ToString();
                         orderSensitiveInfo info = new orderSensitiveInfo();
                         string encryptReceiverNameStr = orderDataRow["ReceiverNameEncrypt"].ToString();
@@ -185,7 +183,7 @@ namespace Brineren.Safe.Controller
                     {
                         // All of a group's entries go out in one DecryptValue call with the
                         // group's session key, with no size limit on the list.
-                        var lsGetDecryptRsp = OrderDecrypt.DecryptValue(paras, sessionKey);
+                        var lsGetDecryptRsp = orderDecrypt.DecryptValue(paras, sessionKey);
 
                         // Writes into the grouped rows, which belong to dtReceiverDataNoEncrypt,
                         // so the returned table carries the plaintext.
@@ -278,7 +276,7 @@ namespace Brineren.Safe.Controller
                 return;
             }
 
-            var OrderDecrypt = new OrderDecrypt();
+            var orderDecrypt = new OrderDecrypt();
             // Encryption works on a copy so the caller's rows keep their plaintext until a field
             // is confirmed encrypted; only then is it overwritten in the merge loop.
             DataTable dtOrder = retailOrderData.Copy();
@@ -335,7 +333,7 @@ namespace Brineren.Safe.Controller
                 if (paras.Count > 19)
                 {
                     //加密
-                    List<orderSensitiveInfo> lsGetDecryptRsp = OrderDecrypt.EncryptValue(paras, SessionKey);
+                    List<orderSensitiveInfo> lsGetDecryptRsp = orderDecrypt.EncryptValue(paras, SessionKey);
                     // Each batch's results are written into the copy before the list is cleared.
                     SetEnCryptInfo(dtOrder, lsGetDecryptRsp);
                     paras.Clear();
@@ -346,7 +344,7 @@ namespace Brineren.Safe.Controller
             if (paras.Count > 0)
             {
                 //加密
-                List<orderSensitiveInfo> lsGetDecryptRsp = OrderDecrypt.EncryptValue(paras, SessionKey);
+                List<orderSensitiveInfo> lsGetDecryptRsp = orderDecrypt.EncryptValue(paras, SessionKey);
                 SetEnCryptInfo(dtOrder, lsGetDecryptRsp);
             }
 
@@ -633,14 +631,13 @@ namespace Brineren.Safe.Controller
                 {
                     client_id = _pddAppKey,
                     target_client_id = _pddAppKey,
-                    appSecret = _pddSecrec
+                    appSecret = _pddSecret
                 };
                 // One client serves every order in the loop.
                 var arkControl = new ARKControl(clientProp);
                 foreach (DataRow dr in ds.Tables["KS2_RetailOrder"].Rows)
                 {
                     WmsOrderSendRequest request = new WmsOrderSendRequest();
-                    string sessionKey = ConvertService.ConvertToString("SessionKey");
                     var wms_order_send_request = new WmsOrderSendRequest.Wms_order_send_request();
                     request.wms_order_send_request = wms_order_send_request;
                     wms_order_send_request.warehouse_code = dr["Warehouse_No"].ToString();
@@ -668,7 +665,7 @@ namespace Brineren.Safe.Controller
                     wms_order_send_request.receiverInfo.address = new WmsOrderSendRequest.ReceiverAddress();
                     // Set when any receiver field ends up as ciphertext or has no usable
                     // plaintext; it decides whether the sub-order lookup below runs.
-                    bool isEncrypData = false;
+                    bool isEncrypted = false;
                     string name = dr["ReceiverNameEncrypt"].ToString();
                     // Ciphertext wins; plaintext is used only when the encrypted column fails
                     // isEncryptData and the plaintext is non-blank, and if both are empty the flag
@@ -680,19 +677,19 @@ namespace Brineren.Safe.Controller
                     }
                     else
                     {
-                        isEncrypData = true;
+                        isEncrypted = true;
                     }
 
-                    // mobileRece comes from the Phone columns and is sent as receiverInfo.phone,
+                    // phone comes from the Phone columns and is sent as receiverInfo.phone,
                     // while mobile below comes from the Mobile columns.
-                    string mobileRece = dr["ReceiverPhoneEncrypt"].ToString();
-                    if (!isEncryptData(mobileRece) && !string.IsNullOrWhiteSpace(dr["ReceiverPhone"].ToString()))
+                    string phone = dr["ReceiverPhoneEncrypt"].ToString();
+                    if (!isEncryptData(phone) && !string.IsNullOrWhiteSpace(dr["ReceiverPhone"].ToString()))
                     {
-                        mobileRece = dr["ReceiverPhone"].ToString();
+                        phone = dr["ReceiverPhone"].ToString();
                     }
                     else
                     {
-                        isEncrypData = true;
+                        isEncrypted = true;
                     }
 
                     string mobile = dr["ReceiverMobileEncrypt"].ToString();
@@ -702,7 +699,7 @@ namespace Brineren.Safe.Controller
                     }
                     else
                     {
-                        isEncrypData = true;
+                        isEncrypted = true;
                     }
 
                     string address = dr["ReceiverAddressEncrypt"].ToString();
@@ -712,14 +709,14 @@ namespace Brineren.Safe.Controller
                     }
                     else
                     {
-                        isEncrypData = true;
+                        isEncrypted = true;
                     }
 
                     // A comma in the source code marks an order that covers several sub-orders;
                     // the request then names one sub-order and may take its ciphertext.
                     if (sourceOrderCode.Contains(","))
                     {
-                        if (isEncrypData)
+                        if (isEncrypted)
                         {
                             // Tries sub-order IDs in order; with "A,B" and no stored row for A, B
                             // becomes the source code whether or not B is found.
@@ -737,7 +734,7 @@ namespace Brineren.Safe.Controller
                                     {
                                         string sonName = dtSonOrder.Rows[0]["ReceiverNameEncrypt"].ToString();
                                         string sonMobile = dtSonOrder.Rows[0]["ReceiverMobileEncrypt"].ToString();
-                                        string sonMobileRece = dtSonOrder.Rows[0]["ReceiverPhoneEncrypt"].ToString();
+                                        string sonPhone = dtSonOrder.Rows[0]["ReceiverPhoneEncrypt"].ToString();
                                         string sonAddress = dtSonOrder.Rows[0]["ReceiverAddressEncrypt"].ToString();
                                         // A field is replaced only when both the current value and
                                         // the sub-order's value are valid ciphertext, so plaintext
@@ -747,9 +744,9 @@ namespace Brineren.Safe.Controller
                                             name = sonName;
                                         }
 
-                                        if (isEncryptData(mobileRece) && isEncryptData(sonMobileRece))
+                                        if (isEncryptData(phone) && isEncryptData(sonPhone))
                                         {
-                                            mobileRece = sonMobileRece;
+                                            phone = sonPhone;
                                         }
 
                                         if (isEncryptData(mobile) && isEncryptData(sonMobile))
@@ -773,7 +770,7 @@ namespace Brineren.Safe.Controller
                     wms_order_send_request.receiverInfo.mobile = mobile;
                     // Province, city and district are sent as stored plaintext; only name, mobile,
                     // phone and address detail may carry ciphertext.
-                    wms_order_send_request.receiverInfo.phone = mobileRece;
+                    wms_order_send_request.receiverInfo.phone = phone;
                     wms_order_send_request.receiverInfo.address.detail = address;
                     wms_order_send_request.receiverInfo.address.province = dr["ReceiverState"].ToString();
                     wms_order_send_request.receiverInfo.address.city = dr["ReceiverCity"].ToString();
@@ -798,7 +795,7 @@ namespace Brineren.Safe.Controller
 
                     var orderDecrypt = new OrderDecrypt();
                     // Calls WaybillTypeReport for the chosen source order code before sending.
-                    var resOrderDecrypt = orderDecrypt.WaybillTypeReport(new List<string>() { wms_order_send_request.source_order_code }, 99, wms_order_send_request.token, "");
+                    orderDecrypt.WaybillTypeReport(new List<string>() { wms_order_send_request.source_order_code }, 99, wms_order_send_request.token, "");
 
                     string strMsg = string.Empty;
                     // strMsg is filled by the call and only used in the failure log.
