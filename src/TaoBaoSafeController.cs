@@ -73,17 +73,17 @@ namespace Brineren.Safe.Controller
         {
             if (retailOrderData.Columns.Contains("PlatformID"))
             {
-                DataRow[] selectTaoBaoOrder = retailOrderData.Select("PlatformID='1'");
+                DataRow[] selectTaoBaoOrder = retailOrderData.Select("PlatformID='" + (int)Enumre.EnumPlatformID.TaoBao + "'");
                 if (selectTaoBaoOrder.Length == 0)
                 {
                     return;
                 }
             }
-            DataTable retailOrderDecrryptData = TaoBaoSafeController.DecryptReceiverInfo(retailOrderData, db, conn, trans, isOaidDecrypt);
+            DataTable retailOrderDecryptData = TaoBaoSafeController.DecryptReceiverInfo(retailOrderData, db, conn, trans, isOaidDecrypt);
 
-            if (retailOrderDecrryptData != null && retailOrderDecrryptData.Rows.Count > 0)
+            if (retailOrderDecryptData != null && retailOrderDecryptData.Rows.Count > 0)
             {
-                foreach (DataRow itemRow in retailOrderDecrryptData.Rows)
+                foreach (DataRow itemRow in retailOrderDecryptData.Rows)
                 {
                     string retailOrderId = ConvertService.ConvertToString(itemRow["RetailOrderID"]);
                     DataRow[] selectRetailOrderRow = retailOrderData.Select("RetailOrderID='" + retailOrderId + "'");
@@ -148,22 +148,22 @@ namespace Brineren.Safe.Controller
         public static DataTable DecryptReceiverInfo(DataTable retailOrderData, Database db, DbConnection conn, DbTransaction trans, bool isOaidDecrypt, Dictionary<string, string> para = null)
         {
             //获取订单加密信息
-            DataTable retailOrderDecrryptData = new DataTable();
+            DataTable retailOrderDecryptData = new DataTable();
             if (db != null && conn != null)
             {
-                retailOrderDecrryptData = new KS2_OrderSafeProcess().GetOrderEncryptInfo(retailOrderData, db, conn, trans);
+                retailOrderDecryptData = new KS2_OrderSafeProcess().GetOrderEncryptInfo(retailOrderData, db, conn, trans);
             }
             else
             {
-                retailOrderDecrryptData = new KS2_OrderSafeProcess().GetOrderEncryptInfo(retailOrderData);
+                retailOrderDecryptData = new KS2_OrderSafeProcess().GetOrderEncryptInfo(retailOrderData);
             }
 
             //如果获取到加密信息再进行解密操作
             //解密所需要的数据
-            if (retailOrderDecrryptData != null && retailOrderDecrryptData.Rows.Count > 0)
+            if (retailOrderDecryptData != null && retailOrderDecryptData.Rows.Count > 0)
             {
                 Brineren.Safe.Api.TaoBao.OrderDecrypt orderDecrypt = new Brineren.Safe.Api.TaoBao.OrderDecrypt();
-                var customerIdGroup = retailOrderDecrryptData.AsEnumerable().GroupBy(a => new { KSCustomer_ID = ConvertService.ConvertToString(a["KSCustomer_ID"]).Trim(), IsOMSEncryption = ConvertService.ConvertToBool(a["IsOMSEncryption"]) });
+                var customerIdGroup = retailOrderDecryptData.AsEnumerable().GroupBy(a => new { KSCustomer_ID = ConvertService.ConvertToString(a["KSCustomer_ID"]).Trim(), IsOMSEncryption = ConvertService.ConvertToBool(a["IsOMSEncryption"]) });
                 //按客户进行分组调用接口解密分别校验不同的客户的 过期时间
                 foreach (var orderGroupByCustomerId in customerIdGroup)
                 {
@@ -180,22 +180,22 @@ namespace Brineren.Safe.Controller
                             continue;
                         }
 
-                        string thridUrl = "taobao";
+                        string thirdPartyCode = "taobao";
                         string thirdParty = ConvertService.ConvertToString(Brineren.Tool.Tool.GetScalar("SELECT TOP 1 CA.[Data] FROM KS2_Options CA WHERE CA.KSCustomer_ID='" + orderGroupByCustomerId.Key.KSCustomer_ID.Replace("'", "''") + "' AND CA.[Key]='KS2_AccessThridPartType'")).Trim();
                         switch (thirdParty)
                         {
                             case "1":
-                                thridUrl = "E3"; break;
+                                thirdPartyCode = "E3"; break;
                             case "2":
-                                thridUrl = "jushuitan"; break;
+                                thirdPartyCode = "jushuitan"; break;
                             case "3":
-                                thridUrl = "wangdiantong"; break;
+                                thirdPartyCode = "wangdiantong"; break;
                             case "4":
-                                thridUrl = "youzan"; break;
+                                thirdPartyCode = "youzan"; break;
                             case "5":
-                                thridUrl = "weifuyou"; break;
+                                thirdPartyCode = "weifuyou"; break;
                             case "6":
-                                thridUrl = "juyi"; break;
+                                thirdPartyCode = "juyi"; break;
                             default:
                                 break;
                         }
@@ -208,7 +208,7 @@ namespace Brineren.Safe.Controller
                             omsOrderinfo.EorderId = omsItem["EorderId"].ToString();
                             omsOrderinfo.ksCustomer_ID = orderGroupByCustomerId.Key.KSCustomer_ID;
                             omsOrderinfo.platformID = omsItem["platformID"].ToString();
-                            omsOrderinfo.platformCode = thridUrl??"";
+                            omsOrderinfo.platformCode = thirdPartyCode??"";
                             Brineren.Safe.Api.Central.OrderDecrypt orderDecryptProcess = new Brineren.Safe.Api.Central.OrderDecrypt();
                             var decryptInfo = orderDecryptProcess.GetDecryptOrderInfo(omsOrderinfo);
                             if (!string.IsNullOrWhiteSpace(decryptInfo.detailAddress))
@@ -388,7 +388,7 @@ namespace Brineren.Safe.Controller
                                                     }
                                                     //如果通过剩余的OAID进行解密，由于这些OAID不是淘宝提供的，就只能先去解密获取OAID
                                                     //外层的oaid获取不加任何场景
-                                                    var getFullInfoResult = orderDecrypt.Fullinfo(SessionKey, ConvertService.ConvertToInt64(eOrderID), doubleApiResultGetOAID);
+                                                    var getFullInfoResult = orderDecrypt.Fullinfo(SessionKey, eOrderID, doubleApiResultGetOAID);
                                                     item.OAID = getFullInfoResult?.trade_fullinfo_get_response?.trade?.oaid;
                                                     var tradeStatus = ConvertService.ConvertToString(getFullInfoResult?.trade_fullinfo_get_response?.trade?.status).Trim().ToUpper();
                                                     if ((new string[] { "TRADE_FINISHED", "TRADE_CLOSED", "TRADE_CLOSED_BY_TAOBAO" }).Contains(tradeStatus))
@@ -458,7 +458,7 @@ namespace Brineren.Safe.Controller
                                             }
                                             //如果通过剩余的OAID进行解密，由于这些OAID不是淘宝提供的，就只能先去解密获取OAID
                                             //外层的oaid获取不加任何场景
-                                            var getFullInfoResult = orderDecrypt.Fullinfo(SessionKey, ConvertService.ConvertToInt64(eOrderID), doubleApiResultGetOAID);
+                                            var getFullInfoResult = orderDecrypt.Fullinfo(SessionKey, eOrderID, doubleApiResultGetOAID);
                                             item.OAID = getFullInfoResult?.trade_fullinfo_get_response?.trade?.oaid ?? "";
                                             var tradeStatus = ConvertService.ConvertToString(getFullInfoResult?.trade_fullinfo_get_response?.trade?.status).Trim().ToUpper();
                                             if ((new string[] { "TRADE_FINISHED", "TRADE_CLOSED", "TRADE_CLOSED_BY_TAOBAO" }).Contains(tradeStatus))
@@ -505,7 +505,7 @@ namespace Brineren.Safe.Controller
                     }
                 }
             }
-            return retailOrderDecrryptData;
+            return retailOrderDecryptData;
         }
 
         /// <summary>
@@ -597,38 +597,38 @@ namespace Brineren.Safe.Controller
             foreach (var item in groupOrder)
             {
                 string strEOrderID = item[ColumnName].ToString();
-                Brineren.Safe.Api.TaoBao.orderSensitiveInfo getStu = lsGetDecryptRsp.Find(a => a.OrderNo.Trim() == strEOrderID.Trim());
-                if (getStu != null)
+                Brineren.Safe.Api.TaoBao.orderSensitiveInfo decryptInfo = lsGetDecryptRsp.Find(a => a.OrderNo.Trim() == strEOrderID.Trim());
+                if (decryptInfo != null)
                 {
                     //解密失败的或者没有加密信息的字段都会导致没有对应属性
                     //客户端字段在多单合并的订单上会出现合并情况先添加判断如果还是不行单独处理
-                    if (!string.IsNullOrWhiteSpace(getStu.ReceiverAddress))
+                    if (!string.IsNullOrWhiteSpace(decryptInfo.ReceiverAddress))
                     {
-                        item["ReceiverAddress"] = getStu.ReceiverAddress;
+                        item["ReceiverAddress"] = decryptInfo.ReceiverAddress;
                     }
-                    if (!string.IsNullOrWhiteSpace(getStu.ReceiverName))
+                    if (!string.IsNullOrWhiteSpace(decryptInfo.ReceiverName))
                     {
-                        item["ReceiverName"] = getStu.ReceiverName;
+                        item["ReceiverName"] = decryptInfo.ReceiverName;
                     }
-                    if (!string.IsNullOrWhiteSpace(getStu.ReceiverPhone))
+                    if (!string.IsNullOrWhiteSpace(decryptInfo.ReceiverPhone))
                     {
-                        item["ReceiverPhone"] = getStu.ReceiverPhone;
+                        item["ReceiverPhone"] = decryptInfo.ReceiverPhone;
                     }
-                    if (!string.IsNullOrWhiteSpace(getStu.ReceiverMobile))
+                    if (!string.IsNullOrWhiteSpace(decryptInfo.ReceiverMobile))
                     {
-                        item["ReceiverMobile"] = getStu.ReceiverMobile;
+                        item["ReceiverMobile"] = decryptInfo.ReceiverMobile;
                     }
-                    if (!string.IsNullOrWhiteSpace(getStu.BuyerNick))
+                    if (!string.IsNullOrWhiteSpace(decryptInfo.BuyerNick))
                     {
-                        item["BuyerNo"] = getStu.BuyerNick;
+                        item["BuyerNo"] = decryptInfo.BuyerNick;
                     }
-                    if (!string.IsNullOrWhiteSpace(getStu.BuyerAlipayNo))
+                    if (!string.IsNullOrWhiteSpace(decryptInfo.BuyerAlipayNo))
                     {
-                        item["BuyerAlipayNo"] = getStu.BuyerAlipayNo;
+                        item["BuyerAlipayNo"] = decryptInfo.BuyerAlipayNo;
                     }
-                    if (!string.IsNullOrWhiteSpace(getStu.BuyerEmail))
+                    if (!string.IsNullOrWhiteSpace(decryptInfo.BuyerEmail))
                     {
-                        item["BuyerEmail"] = getStu.BuyerEmail;
+                        item["BuyerEmail"] = decryptInfo.BuyerEmail;
                     }
                 }
             }
@@ -875,43 +875,43 @@ namespace Brineren.Safe.Controller
             foreach (DataRow item in groupOrder.Rows)
             {
                 string strRetailOrderID = item["RetailOrderID"].ToString();
-                orderSensitiveInfo getStu = lsGetDecryptRsp.Find(a => a.OrderNo.Trim() == strRetailOrderID.Trim());
-                if (getStu != null)
+                orderSensitiveInfo encryptInfo = lsGetDecryptRsp.Find(a => a.OrderNo.Trim() == strRetailOrderID.Trim());
+                if (encryptInfo != null)
                 {
-                    if (!string.IsNullOrWhiteSpace(getStu.ReceiverAddress) && isEncryptData(getStu.ReceiverAddress, "simple") == true)
+                    if (!string.IsNullOrWhiteSpace(encryptInfo.ReceiverAddress) && isEncryptData(encryptInfo.ReceiverAddress, "simple") == true)
                     {
-                        item["ReceiverAddressEncrypt"] = getStu.ReceiverAddress;
-                        item["ReceiverAddressStringIndex"] = getStu.ReceiverAddress;
+                        item["ReceiverAddressEncrypt"] = encryptInfo.ReceiverAddress;
+                        item["ReceiverAddressStringIndex"] = encryptInfo.ReceiverAddress;
                     }
-                    if (!string.IsNullOrWhiteSpace(getStu.ReceiverName) && isEncryptData(getStu.ReceiverName, "simple") == true)
+                    if (!string.IsNullOrWhiteSpace(encryptInfo.ReceiverName) && isEncryptData(encryptInfo.ReceiverName, "simple") == true)
                     {
-                        item["ReceiverNameEncrypt"] = getStu.ReceiverName;
-                        item["ReceiverNameStringIndex"] = getStu.ReceiverName;
+                        item["ReceiverNameEncrypt"] = encryptInfo.ReceiverName;
+                        item["ReceiverNameStringIndex"] = encryptInfo.ReceiverName;
                     }
-                    if (!string.IsNullOrWhiteSpace(getStu.ReceiverPhone) && isEncryptData(getStu.ReceiverPhone, "simple") == true)
+                    if (!string.IsNullOrWhiteSpace(encryptInfo.ReceiverPhone) && isEncryptData(encryptInfo.ReceiverPhone, "simple") == true)
                     {
-                        item["ReceiverPhoneEncrypt"] = getStu.ReceiverPhone;
-                        item["ReceiverPhoneStringIndex"] = getStu.ReceiverPhone;
+                        item["ReceiverPhoneEncrypt"] = encryptInfo.ReceiverPhone;
+                        item["ReceiverPhoneStringIndex"] = encryptInfo.ReceiverPhone;
                     }
-                    if (!string.IsNullOrWhiteSpace(getStu.ReceiverMobile) && isEncryptData(getStu.ReceiverMobile, "phone") == true)
+                    if (!string.IsNullOrWhiteSpace(encryptInfo.ReceiverMobile) && isEncryptData(encryptInfo.ReceiverMobile, "phone") == true)
                     {
-                        item["ReceiverMobileEncrypt"] = getStu.ReceiverMobile;
-                        item["ReceiverMobileStringIndex"] = getStu.ReceiverMobile;
+                        item["ReceiverMobileEncrypt"] = encryptInfo.ReceiverMobile;
+                        item["ReceiverMobileStringIndex"] = encryptInfo.ReceiverMobile;
                     }
-                    if (!string.IsNullOrWhiteSpace(getStu.BuyerNick) && isEncryptData(getStu.BuyerNick, "simple") == true)
+                    if (!string.IsNullOrWhiteSpace(encryptInfo.BuyerNick) && isEncryptData(encryptInfo.BuyerNick, "simple") == true)
                     {
-                        item["BuyerNoEncrypt"] = getStu.BuyerNick;
-                        item["BuyerNoStringIndex"] = getStu.BuyerNick;
+                        item["BuyerNoEncrypt"] = encryptInfo.BuyerNick;
+                        item["BuyerNoStringIndex"] = encryptInfo.BuyerNick;
                     }
-                    if (!string.IsNullOrWhiteSpace(getStu.BuyerAlipayNo) && isEncryptData(getStu.BuyerAlipayNo, "simple") == true)
+                    if (!string.IsNullOrWhiteSpace(encryptInfo.BuyerAlipayNo) && isEncryptData(encryptInfo.BuyerAlipayNo, "simple") == true)
                     {
-                        item["BuyerAlipayNoEncrypt"] = getStu.BuyerAlipayNo;
-                        item["BuyerAlipayNoStringIndex"] = getStu.BuyerAlipayNo;
+                        item["BuyerAlipayNoEncrypt"] = encryptInfo.BuyerAlipayNo;
+                        item["BuyerAlipayNoStringIndex"] = encryptInfo.BuyerAlipayNo;
                     }
-                    if (!string.IsNullOrWhiteSpace(getStu.BuyerEmail) && isEncryptData(getStu.BuyerEmail, "simple") == true)
+                    if (!string.IsNullOrWhiteSpace(encryptInfo.BuyerEmail) && isEncryptData(encryptInfo.BuyerEmail, "simple") == true)
                     {
-                        item["BuyerEmailEncrypt"] = getStu.BuyerEmail;
-                        item["BuyerEmailStringIndex"] = getStu.BuyerEmail;
+                        item["BuyerEmailEncrypt"] = encryptInfo.BuyerEmail;
+                        item["BuyerEmailStringIndex"] = encryptInfo.BuyerEmail;
                     }
                 }
             }
