@@ -73,42 +73,42 @@ using System.Text.RegularExpressions;
             if (string.IsNullOrWhiteSpace(SessionKey)) return;
             OrderDecrypt OrderDecryptApi = new OrderDecrypt();
             DataTable changeRetailOrder = retailOrderData.Copy();
-            var lsProductStruct = new List<orderSensitiveInfo>();
+            var lsOrderSensitive = new List<orderSensitiveInfo>();
             foreach (DataRow rowOrderItem in changeRetailOrder.Rows)
             {
-                var productStruct = new orderSensitiveInfo();
-                productStruct.orders_no = rowOrderItem["RetailOrderID"].ToString();
+                var orderInfo = new orderSensitiveInfo();
+                orderInfo.orders_no = rowOrderItem["RetailOrderID"].ToString();
                 if (changeRetailOrder.Columns.Contains("ReceiverName"))
                 {
-                    productStruct.receiver_name = rowOrderItem["ReceiverName"].ToString();
-                    if (!string.IsNullOrWhiteSpace(productStruct.receiver_name)) { rowOrderItem["ReceiverName"] = null; }
+                    orderInfo.receiver_name = rowOrderItem["ReceiverName"].ToString();
+                    if (!string.IsNullOrWhiteSpace(orderInfo.receiver_name)) { rowOrderItem["ReceiverName"] = null; }
                 }
                 if (changeRetailOrder.Columns.Contains("ReceiverMobile"))
                 {
-                    productStruct.receiver_mobile = rowOrderItem["ReceiverMobile"].ToString();
-                    if (!string.IsNullOrWhiteSpace(productStruct.receiver_mobile)) { rowOrderItem["ReceiverMobile"] = null; }
+                    orderInfo.receiver_mobile = rowOrderItem["ReceiverMobile"].ToString();
+                    if (!string.IsNullOrWhiteSpace(orderInfo.receiver_mobile)) { rowOrderItem["ReceiverMobile"] = null; }
                 }
                 if (changeRetailOrder.Columns.Contains("ReceiverPhone"))
                 {
-                    productStruct.receiver_telephone = rowOrderItem["ReceiverPhone"].ToString();
-                    if (!string.IsNullOrWhiteSpace(productStruct.receiver_telephone)) { rowOrderItem["ReceiverPhone"] = null; }
+                    orderInfo.receiver_telephone = rowOrderItem["ReceiverPhone"].ToString();
+                    if (!string.IsNullOrWhiteSpace(orderInfo.receiver_telephone)) { rowOrderItem["ReceiverPhone"] = null; }
                 }
                 if (changeRetailOrder.Columns.Contains("ReceiverAddress"))
                 {
-                    productStruct.receiver_address = rowOrderItem["ReceiverAddress"].ToString();
-                    if (!string.IsNullOrWhiteSpace(productStruct.receiver_address)) { rowOrderItem["ReceiverAddress"] = null; }
+                    orderInfo.receiver_address = rowOrderItem["ReceiverAddress"].ToString();
+                    if (!string.IsNullOrWhiteSpace(orderInfo.receiver_address)) { rowOrderItem["ReceiverAddress"] = null; }
                 }
-                lsProductStruct.Add(productStruct);
-                if (lsProductStruct.Count > 99)
+                lsOrderSensitive.Add(orderInfo);
+                if (lsOrderSensitive.Count > 99)
                 {
-                    List<Brineren.Safe.Api.VIPMarketPlace.orderSensitiveInfo> lsDecryptRsp = OrderDecryptApi.EncryptValue(lsProductStruct, SessionKey);
+                    List<Brineren.Safe.Api.VIPMarketPlace.orderSensitiveInfo> lsDecryptRsp = OrderDecryptApi.EncryptValue(lsOrderSensitive, SessionKey);
                     SetEnCryptInfo(changeRetailOrder, lsDecryptRsp);
-                    lsProductStruct.Clear();
+                    lsOrderSensitive.Clear();
                 }
             }
-            if (lsProductStruct.Count > 0)
+            if (lsOrderSensitive.Count > 0)
             {
-                List<Brineren.Safe.Api.VIPMarketPlace.orderSensitiveInfo> lsDecryptRsp = OrderDecryptApi.EncryptValue(lsProductStruct, SessionKey);
+                List<Brineren.Safe.Api.VIPMarketPlace.orderSensitiveInfo> lsDecryptRsp = OrderDecryptApi.EncryptValue(lsOrderSensitive, SessionKey);
                 SetEnCryptInfo(changeRetailOrder, lsDecryptRsp);
             }
             foreach (DataRow rowOrderItem in changeRetailOrder.Rows)
@@ -162,28 +162,28 @@ using System.Text.RegularExpressions;
             {
                 string strEOrderID = EditRow["RetailOrderID"].ToString();
                 //匹配脱敏数据行
-                Brineren.Safe.Api.VIPMarketPlace.orderSensitiveInfo dr = lsGetDecryptRsp.Find(a => a.orders_no.Trim() == strEOrderID.Trim());
-                if (dr != null)
+                Brineren.Safe.Api.VIPMarketPlace.orderSensitiveInfo encryptInfo = lsGetDecryptRsp.Find(a => a.orders_no.Trim() == strEOrderID.Trim());
+                if (encryptInfo != null)
                 {
-                    if (!string.IsNullOrWhiteSpace(dr.receiver_address) && VIPMarketPlaceSafeController.isEncryptData(dr.receiver_address))
+                    if (!string.IsNullOrWhiteSpace(encryptInfo.receiver_address) && VIPMarketPlaceSafeController.isEncryptData(encryptInfo.receiver_address))
                     {
-                        EditRow["ReceiverAddressEncrypt"] = dr.receiver_address;
-                        EditRow["ReceiverAddressStringIndex"] = VIPMarketPlaceSafeController.GetIndexData(dr.receiver_address);
+                        EditRow["ReceiverAddressEncrypt"] = encryptInfo.receiver_address;
+                        EditRow["ReceiverAddressStringIndex"] = VIPMarketPlaceSafeController.GetIndexData(encryptInfo.receiver_address);
                     }
-                    if (!string.IsNullOrWhiteSpace(dr.receiver_name) && VIPMarketPlaceSafeController.isEncryptData(dr.receiver_name))
+                    if (!string.IsNullOrWhiteSpace(encryptInfo.receiver_name) && VIPMarketPlaceSafeController.isEncryptData(encryptInfo.receiver_name))
                     {
-                        EditRow["ReceiverNameEncrypt"] = dr.receiver_name;
-                        EditRow["ReceiverNameStringIndex"] = VIPMarketPlaceSafeController.GetIndexData(dr.receiver_name);
+                        EditRow["ReceiverNameEncrypt"] = encryptInfo.receiver_name;
+                        EditRow["ReceiverNameStringIndex"] = VIPMarketPlaceSafeController.GetIndexData(encryptInfo.receiver_name);
                     }
-                    if (!string.IsNullOrWhiteSpace(dr.receiver_telephone) && VIPMarketPlaceSafeController.isEncryptData(dr.receiver_telephone))
+                    if (!string.IsNullOrWhiteSpace(encryptInfo.receiver_telephone) && VIPMarketPlaceSafeController.isEncryptData(encryptInfo.receiver_telephone))
                     {
-                        EditRow["ReceiverPhoneEncrypt"] = dr.receiver_telephone;
-                        EditRow["ReceiverPhoneStringIndex"] = VIPMarketPlaceSafeController.GetIndexData(dr.receiver_telephone);
+                        EditRow["ReceiverPhoneEncrypt"] = encryptInfo.receiver_telephone;
+                        EditRow["ReceiverPhoneStringIndex"] = VIPMarketPlaceSafeController.GetIndexData(encryptInfo.receiver_telephone);
                     }
-                    if (!string.IsNullOrWhiteSpace(dr.receiver_mobile) && VIPMarketPlaceSafeController.isEncryptData(dr.receiver_mobile))
+                    if (!string.IsNullOrWhiteSpace(encryptInfo.receiver_mobile) && VIPMarketPlaceSafeController.isEncryptData(encryptInfo.receiver_mobile))
                     {
-                        EditRow["ReceiverMobileEncrypt"] = dr.receiver_mobile;
-                        EditRow["ReceiverMobileStringIndex"] = VIPMarketPlaceSafeController.GetIndexData(dr.receiver_mobile);
+                        EditRow["ReceiverMobileEncrypt"] = encryptInfo.receiver_mobile;
+                        EditRow["ReceiverMobileStringIndex"] = VIPMarketPlaceSafeController.GetIndexData(encryptInfo.receiver_mobile);
                     }
                 }
             }
