@@ -25,8 +25,7 @@ namespace Brineren.Safe.Controller
                     return;
                 }
             }
-            DataTable dt = new DataTable();
-            dt = DecryptReceiverInfo(retailOrderData, isSensitive, db, conn, trans);
+            DataTable dt = DecryptReceiverInfo(retailOrderData, isSensitive, db, conn, trans);
             if (dt != null && dt.Rows.Count > 0)
             {
                 foreach (DataRow dr in dt.Rows)
@@ -74,8 +73,8 @@ namespace Brineren.Safe.Controller
             if (dtEncryptInfo != null && dtEncryptInfo.Rows.Count > 0)
             {
                 OrderDecrypt orderDecrypt = new OrderDecrypt();
-                var eORderInfo = dtEncryptInfo.AsEnumerable();
-                var dealerOrders = eORderInfo.GroupBy(a => a["KSCustomer_ID"].ConvertToString().Trim());
+                var encryptRows = dtEncryptInfo.AsEnumerable();
+                var dealerOrders = encryptRows.GroupBy(a => a["KSCustomer_ID"].ConvertToString().Trim());
                 foreach (var groupOrder in dealerOrders)
                 {
                     if (string.IsNullOrWhiteSpace(groupOrder.Key))
@@ -86,7 +85,6 @@ namespace Brineren.Safe.Controller
                     {
                         continue;
                     }
-                    List<string> lsOrderID = new List<string>();
                     List<orderSensitiveInfo> lsEncryptData = new List<orderSensitiveInfo>();
                     foreach (var dataRow in groupOrder)
                     {
@@ -123,7 +121,7 @@ namespace Brineren.Safe.Controller
                         if (isEncrypt)
                         {
                             eOrderInfo.OrderNo = retailOrderID;
-                            if (UstomConvert.ToInt32(dataRow["OrderType"]) == 1)
+                            if (UstomConvert.ToInt32(dataRow["OrderType"]) == (int)Enumre.EnumKS2OrderType.EditSplit)
                             {
                                 if(!string.IsNullOrEmpty(dataRow["OldEOrderID"]?.ToString()))
                                 {
@@ -304,7 +302,7 @@ namespace Brineren.Safe.Controller
             }
 
             OrderDecrypt orderDecrypt = new OrderDecrypt();
-            System.Data.DataTable dtCopy = retailOrderData.Copy();
+            DataTable dtCopy = retailOrderData.Copy();
             List<orderSensitiveInfo> lsOrderSensitive = new List<orderSensitiveInfo>();
 
             foreach (DataRow dr in dtCopy.Rows)

@@ -24,8 +24,7 @@ namespace Brineren.Safe.Controller
                     return;
                 }
             }
-            DataTable dt = new DataTable();
-            dt = DecryptReceiverInfo(retailOrderData, db, conn, trans);
+            DataTable dt = DecryptReceiverInfo(retailOrderData, db, conn, trans);
             if (dt != null && dt.Rows.Count > 0)
             {
                 foreach (DataRow dr in dt.Rows)
@@ -73,8 +72,8 @@ namespace Brineren.Safe.Controller
             if (dtEncryptInfo != null && dtEncryptInfo.Rows.Count > 0)
             {
                 OrderDecrypt orderDecrypt = new OrderDecrypt();
-                var eORderInfo = dtEncryptInfo.AsEnumerable();
-                var dealerOrders = eORderInfo.GroupBy(a => a["KSCustomer_ID"].ConvertToString().Trim());
+                var encryptRows = dtEncryptInfo.AsEnumerable();
+                var dealerOrders = encryptRows.GroupBy(a => a["KSCustomer_ID"].ConvertToString().Trim());
                 foreach (var groupOrder in dealerOrders)
                 {
                     if (string.IsNullOrWhiteSpace(groupOrder.Key))
@@ -85,11 +84,9 @@ namespace Brineren.Safe.Controller
                     {
                         continue;
                     }
-                    List<string> lsOrderID = new List<string>();
                     List<orderSensitiveInfo> lsEncryptData = new List<orderSensitiveInfo>();
                     foreach (var dataRow in groupOrder)
                     {
-                        string eOrderID = dataRow["EOrderID"].ToString();
                         string retailOrderID = dataRow["RetailOrderID"].ToString();
                         string receiverName = dataRow["ReceiverNameEncrypt"].ToString();
                         string receiverMobile = dataRow["ReceiverMobileEncrypt"].ToString();
@@ -183,7 +180,7 @@ namespace Brineren.Safe.Controller
             }
 
             OrderDecrypt orderDecrypt = new OrderDecrypt();
-            System.Data.DataTable dtCopy = retailOrderData.Copy();
+            DataTable dtCopy = retailOrderData.Copy();
             List<orderSensitiveInfo> lsOrderSensitive = new List<orderSensitiveInfo>();
 
             foreach (DataRow dr in dtCopy.Rows)
@@ -256,11 +253,11 @@ namespace Brineren.Safe.Controller
             {
                 return false;
             }
-            string falg = "$";
-            if (!value.StartsWith(falg) || !value.EndsWith(falg))
+            string delimiter = "$";
+            if (!value.StartsWith(delimiter) || !value.EndsWith(delimiter))
                 return false;
             //随机码
-            string[] result = value.Split(new string[] { falg }, System.StringSplitOptions.RemoveEmptyEntries);
+            string[] result = value.Split(new string[] { delimiter }, System.StringSplitOptions.RemoveEmptyEntries);
             if (result.Length != 2)
                 return false;
             string lastCode = result[result.Length - 1];
