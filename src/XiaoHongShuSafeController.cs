@@ -68,17 +68,17 @@ namespace Brineren.Safe.Controller
         /// <param name="trans">事务对象</param>
         public static DataTable DecryptReceiverInfo(DataTable retailOrderData, bool isSensitive, Dictionary<string, object> para,Database db=null,DbConnection conn=null,DbTransaction trans=null)
         {
-            KS2_OrderSafeProcess kp = new KS2_OrderSafeProcess();
+            KS2_OrderSafeProcess orderSafeProcess = new KS2_OrderSafeProcess();
             string action = (string)para.GetDicValueCaseInsensitive("actionType", "4");
             string appUserId = (string)para.GetDicValueCaseInsensitive("appUserId", "SYSTEM");
             DataTable encryptinfo = new DataTable();
             if (db != null && conn != null)
             {
-                encryptinfo = kp.GetOrderEncryptInfo(retailOrderData,db,conn,trans);
+                encryptinfo = orderSafeProcess.GetOrderEncryptInfo(retailOrderData,db,conn,trans);
             }
             else
             {
-                encryptinfo = kp.GetOrderEncryptInfo(retailOrderData);
+                encryptinfo = orderSafeProcess.GetOrderEncryptInfo(retailOrderData);
             }
             
             
@@ -92,7 +92,7 @@ namespace Brineren.Safe.Controller
 
                     if (ConvertService.ConvertToInt(groupCode.First()[KS2_RetailOrderEntity.__PlatformID]) != PlatformID) continue;
 
-                    DataRow api = kp.GetApiInfo(groupCode.Key);
+                    DataRow api = orderSafeProcess.GetApiInfo(groupCode.Key);
                     if (api == null)
                     {
                         throw new Exception("没有找到对应的店铺信息!");
@@ -102,7 +102,6 @@ namespace Brineren.Safe.Controller
                     string AccessToken = api["SessionKey"].ToString();
                     OrderDecrypt decrypt = new OrderDecrypt(AppId, AppSecret, AccessToken);
 
-                    List<string> orders = new List<string>();
                     List<orderSensitiveInfo> orderinfos = new List<orderSensitiveInfo>();
                     //查找订单解密数据
                     foreach (DataRow dr in groupCode)
@@ -113,7 +112,7 @@ namespace Brineren.Safe.Controller
                         string strReceiverMobile = dr[KS2_RetailOrderEntity.__ReceiverMobileEncrypt].ToString();
                         string strReceiverPhone = dr[KS2_RetailOrderEntity.__ReceiverPhoneEncrypt].ToString();
                         string strReceiverAddress = dr[KS2_RetailOrderEntity.__ReceiverAddressEncrypt].ToString();
-                        bool isMan = ConvertService.ConvertToBool(dr[KS2_RetailOrderEntity.__IsManual]);
+                        bool isManual = ConvertService.ConvertToBool(dr[KS2_RetailOrderEntity.__IsManual]);
                         orderSensitiveInfo order = new orderSensitiveInfo();
 
                         //如果已经带权限了EOrderID都没有更新的订单也不去解
@@ -143,7 +142,7 @@ namespace Brineren.Safe.Controller
                             //新增一個RetailOrderID。因为重新下发会没有这个有解密值，需要匹配重试一下
                             order.OrderNo = strRetailOrderID;
                             //合并订单兼容新单套老单权限
-                            if (UstomConvert.ToInt32(dr[KS2_RetailOrderEntity.__OrderType], 0) == 1 && !string.IsNullOrEmpty(dr[KS2_RetailOrderEntity.__OldEOrderID]?.ToString()))
+                            if (UstomConvert.ToInt32(dr[KS2_RetailOrderEntity.__OrderType], 0) == (int)Tool.Enumre.EnumKS2OrderType.EditSplit && !string.IsNullOrEmpty(dr[KS2_RetailOrderEntity.__OldEOrderID]?.ToString()))
                             {
                                 strEOrderID = dr[KS2_RetailOrderEntity.__OldEOrderID].ToString().Split(',')[0];
                             }
@@ -210,7 +209,7 @@ namespace Brineren.Safe.Controller
                                             }
 
                                             //手工单和以O、H开头的单号不参与解密
-                                            if (!((strEOrderID.ToUpper().StartsWith("O") || strEOrderID.ToUpper().StartsWith("H")) || isMan))
+                                            if (!((strEOrderID.ToUpper().StartsWith("O") || strEOrderID.ToUpper().StartsWith("H")) || isManual))
                                             {
                                                 order.EOrderID = strEOrderID;
                                                 orderinfos.Add(order);
@@ -277,21 +276,21 @@ namespace Brineren.Safe.Controller
 
             orderinfos.Add(order);
             List<orderSensitiveInfo> lsGetDecryptRsp = decrypt.DecryptValue(true, string.Empty, string.Empty, orderinfos);
-            orderSensitiveInfo g_decrypt = lsGetDecryptRsp.Find(a => a.OrderNo.Trim() == strEOrderID.Trim());
+            orderSensitiveInfo decryptInfo = lsGetDecryptRsp.Find(a => a.OrderNo.Trim() == strEOrderID.Trim());
             OMSDecryptOrderInfo res = new OMSDecryptOrderInfo();
-            if (g_decrypt != null)
+            if (decryptInfo != null)
             {
-                if (!string.IsNullOrWhiteSpace(g_decrypt.ReceiverAddress))
+                if (!string.IsNullOrWhiteSpace(decryptInfo.ReceiverAddress))
                 {
-                    res.detailAddress = g_decrypt.ReceiverAddress;
+                    res.detailAddress = decryptInfo.ReceiverAddress;
                 }
-                if (!string.IsNullOrWhiteSpace(g_decrypt.ReceiverName))
+                if (!string.IsNullOrWhiteSpace(decryptInfo.ReceiverName))
                 {
-                    res.name = g_decrypt.ReceiverName;
+                    res.name = decryptInfo.ReceiverName;
                 }
-                if (!string.IsNullOrWhiteSpace(g_decrypt.ReceiverPhone))
+                if (!string.IsNullOrWhiteSpace(decryptInfo.ReceiverPhone))
                 {
-                    res.mobile = g_decrypt.ReceiverPhone;
+                    res.mobile = decryptInfo.ReceiverPhone;
                 }
             }
             return res;
@@ -385,24 +384,24 @@ namespace Brineren.Safe.Controller
             foreach (DataRow dr in groupOrder)
             {
                 string strOrderNo = dr[ColumnName].ToString();
-                orderSensitiveInfo g_decrypt = lsGetDecryptRsp.Find(a => a.OrderNo.Trim() == strOrderNo.Trim());
-                if (g_decrypt != null)
+                orderSensitiveInfo decryptInfo = lsGetDecryptRsp.Find(a => a.OrderNo.Trim() == strOrderNo.Trim());
+                if (decryptInfo != null)
                 {
-                    if (!string.IsNullOrWhiteSpace(g_decrypt.ReceiverAddress))
+                    if (!string.IsNullOrWhiteSpace(decryptInfo.ReceiverAddress))
                     {
-                        dr[KS2_RetailOrderEntity.__ReceiverAddress] = g_decrypt.ReceiverAddress;
+                        dr[KS2_RetailOrderEntity.__ReceiverAddress] = decryptInfo.ReceiverAddress;
                     }
-                    if (!string.IsNullOrWhiteSpace(g_decrypt.ReceiverName))
+                    if (!string.IsNullOrWhiteSpace(decryptInfo.ReceiverName))
                     {
-                        dr[KS2_RetailOrderEntity.__ReceiverName] = g_decrypt.ReceiverName;
+                        dr[KS2_RetailOrderEntity.__ReceiverName] = decryptInfo.ReceiverName;
                     }
-                    if (!string.IsNullOrWhiteSpace(g_decrypt.ReceiverPhone))
+                    if (!string.IsNullOrWhiteSpace(decryptInfo.ReceiverPhone))
                     {
-                        dr[KS2_RetailOrderEntity.__ReceiverPhone] = g_decrypt.ReceiverPhone;
+                        dr[KS2_RetailOrderEntity.__ReceiverPhone] = decryptInfo.ReceiverPhone;
                     }
-                    if (!string.IsNullOrWhiteSpace(g_decrypt.ReceiverMobile))
+                    if (!string.IsNullOrWhiteSpace(decryptInfo.ReceiverMobile))
                     {
-                        dr[KS2_RetailOrderEntity.__ReceiverMobile] = g_decrypt.ReceiverMobile;
+                        dr[KS2_RetailOrderEntity.__ReceiverMobile] = decryptInfo.ReceiverMobile;
                     }
                 }
             }
@@ -417,25 +416,25 @@ namespace Brineren.Safe.Controller
             foreach (DataRow dr in dtOrder.Rows)
             {
                 string strEOrderID = dr[KS2_RetailOrderEntity.__RetailOrderID].ToString();
-                orderSensitiveInfo g_decrypt = lsGetDecryptRsp.Find(a => a.OrderNo.Trim() == strEOrderID.Trim());
-                if (g_decrypt != null)
+                orderSensitiveInfo searchInfo = lsGetDecryptRsp.Find(a => a.OrderNo.Trim() == strEOrderID.Trim());
+                if (searchInfo != null)
                 {
-                    if (!string.IsNullOrWhiteSpace(g_decrypt.ReceiverAddress))
+                    if (!string.IsNullOrWhiteSpace(searchInfo.ReceiverAddress))
                     {
-                        dr[KS2_RetailOrderEntity.__ReceiverAddressStringIndex] = g_decrypt.ReceiverAddress;
+                        dr[KS2_RetailOrderEntity.__ReceiverAddressStringIndex] = searchInfo.ReceiverAddress;
                     }
-                    if (!string.IsNullOrWhiteSpace(g_decrypt.ReceiverName))
+                    if (!string.IsNullOrWhiteSpace(searchInfo.ReceiverName))
                     {
-                        dr[KS2_RetailOrderEntity.__ReceiverNameStringIndex] = g_decrypt.ReceiverName;
+                        dr[KS2_RetailOrderEntity.__ReceiverNameStringIndex] = searchInfo.ReceiverName;
                         
                     }
-                    if (!string.IsNullOrWhiteSpace(g_decrypt.ReceiverPhone))
+                    if (!string.IsNullOrWhiteSpace(searchInfo.ReceiverPhone))
                     {
-                        dr[KS2_RetailOrderEntity.__ReceiverPhoneStringIndex] = g_decrypt.ReceiverPhone;
+                        dr[KS2_RetailOrderEntity.__ReceiverPhoneStringIndex] = searchInfo.ReceiverPhone;
                     }
-                    if (!string.IsNullOrWhiteSpace(g_decrypt.ReceiverMobile))
+                    if (!string.IsNullOrWhiteSpace(searchInfo.ReceiverMobile))
                     {
-                        dr[KS2_RetailOrderEntity.__ReceiverMobileStringIndex] = g_decrypt.ReceiverMobile;
+                        dr[KS2_RetailOrderEntity.__ReceiverMobileStringIndex] = searchInfo.ReceiverMobile;
                     }
                 }
             }
