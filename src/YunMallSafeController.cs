@@ -226,11 +226,9 @@ namespace Brineren.Safe.Controller
                     {
                         continue;
                     }
-                    List<string> lsRetailorderID = new List<string>();
                     List<orderSensitiveInfo> getDecryptParamList = new List<orderSensitiveInfo>();
                     foreach (var infoRows in item)
                     {
-                        var eorderid = infoRows["EOrderID"].ToString();
                         var retailorderid = infoRows["RetailOrderID"].ToString();
 
                         // 存在加密数据才进行接口解密
@@ -329,7 +327,7 @@ namespace Brineren.Safe.Controller
 
             OrderDecrypt odecrypt = new OrderDecrypt();
             DataTable copyOrder = retailOrderData.Copy();
-            List<orderSensitiveInfo> getDecryptInfoparam = new List<orderSensitiveInfo>();
+            List<orderSensitiveInfo> getEncryptInfoParam = new List<orderSensitiveInfo>();
             foreach (DataRow orderRow in copyOrder.Rows)
             {
                 orderSensitiveInfo newEncryptOrderInfo = new orderSensitiveInfo
@@ -349,49 +347,49 @@ namespace Brineren.Safe.Controller
                 if (copyOrder.Columns.Contains("ReceiverAddress")) {
                     newEncryptOrderInfo.ReceiverAddress = orderRow["ReceiverAddress"].ToString();
                 }
-                getDecryptInfoparam.Add(newEncryptOrderInfo);
+                getEncryptInfoParam.Add(newEncryptOrderInfo);
 
                 // 每100笔订单调用下加密接口
-                if (getDecryptInfoparam.Count > 99)
+                if (getEncryptInfoParam.Count > 99)
                 {
-                    List<orderSensitiveInfo> lsGetDecryptRsp = odecrypt.EncryptValue(ksCustomer_ID, PlatformID, getDecryptInfoparam);
+                    List<orderSensitiveInfo> lsGetDecryptRsp = odecrypt.EncryptValue(ksCustomer_ID, PlatformID, getEncryptInfoParam);
                     SetEnCryptInfo(copyOrder, lsGetDecryptRsp);
-                    getDecryptInfoparam.Clear();
+                    getEncryptInfoParam.Clear();
                     continue;
                 }
             }
             // 接口加密判断低于100笔订单，需要调用一次接口
-            if (getDecryptInfoparam.Count > 0)
+            if (getEncryptInfoParam.Count > 0)
             {
-                List<orderSensitiveInfo> lsGetDecryptRsp = odecrypt.EncryptValue(ksCustomer_ID, PlatformID, getDecryptInfoparam);
+                List<orderSensitiveInfo> lsGetDecryptRsp = odecrypt.EncryptValue(ksCustomer_ID, PlatformID, getEncryptInfoParam);
                 SetEnCryptInfo(copyOrder, lsGetDecryptRsp);
             }
 
             foreach (DataRow dr in copyOrder.Rows)
             {
                 string strRetailOrderID = ConvertService.ConvertToString(dr["RetailOrderID"]);
-                DataRow orinalRetaiOrderDr = retailOrderData.AsEnumerable().FirstOrDefault(a => ConvertService.ConvertToString(a["RetailOrderID"]) == strRetailOrderID);
-                if (orinalRetaiOrderDr != null)
+                DataRow originalRetailOrderDr = retailOrderData.AsEnumerable().FirstOrDefault(a => ConvertService.ConvertToString(a["RetailOrderID"]) == strRetailOrderID);
+                if (originalRetailOrderDr != null)
                 {
                     if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(dr["ReceiverNameStringIndex"])))
                     {
-                        orinalRetaiOrderDr["ReceiverNameEncrypt"] = dr["ReceiverNameEncrypt"];
-                        orinalRetaiOrderDr["ReceiverNameStringIndex"] = dr["ReceiverNameStringIndex"];
+                        originalRetailOrderDr["ReceiverNameEncrypt"] = dr["ReceiverNameEncrypt"];
+                        originalRetailOrderDr["ReceiverNameStringIndex"] = dr["ReceiverNameStringIndex"];
                     }
                     if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(dr["ReceiverMobileStringIndex"])))
                     {
-                        orinalRetaiOrderDr["ReceiverMobileEncrypt"] = dr["ReceiverMobileEncrypt"];
-                        orinalRetaiOrderDr["ReceiverMobileStringIndex"] = dr["ReceiverMobileStringIndex"];
+                        originalRetailOrderDr["ReceiverMobileEncrypt"] = dr["ReceiverMobileEncrypt"];
+                        originalRetailOrderDr["ReceiverMobileStringIndex"] = dr["ReceiverMobileStringIndex"];
                     }
                     if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(dr["ReceiverPhoneStringIndex"])))
                     {
-                        orinalRetaiOrderDr["ReceiverPhoneEncrypt"] = dr["ReceiverPhoneEncrypt"];
-                        orinalRetaiOrderDr["ReceiverPhoneStringIndex"] = dr["ReceiverPhoneStringIndex"];
+                        originalRetailOrderDr["ReceiverPhoneEncrypt"] = dr["ReceiverPhoneEncrypt"];
+                        originalRetailOrderDr["ReceiverPhoneStringIndex"] = dr["ReceiverPhoneStringIndex"];
                     }
                     if (!string.IsNullOrWhiteSpace(ConvertService.ConvertToString(dr["ReceiverAddressStringIndex"])))
                     {
-                        orinalRetaiOrderDr["ReceiverAddressEncrypt"] = dr["ReceiverAddressEncrypt"];
-                        orinalRetaiOrderDr["ReceiverAddressStringIndex"] = dr["ReceiverAddressStringIndex"];
+                        originalRetailOrderDr["ReceiverAddressEncrypt"] = dr["ReceiverAddressEncrypt"];
+                        originalRetailOrderDr["ReceiverAddressStringIndex"] = dr["ReceiverAddressStringIndex"];
                     }
                 }
             }
