@@ -27,11 +27,11 @@ namespace Brineren.Safe.Controller.Tests
         public static Database Db => Database.Default;
 
         /// <summary>
-        /// A fresh number, so tests don't share rows
+        /// A fresh number, so tests don't share rows; it never starts with 0, so it reads back the same as a long
         /// </summary>
         public static string NewId(string prefix = "")
         {
-            return prefix + DateTime.Now.Ticks.ToString().Substring(6) + Interlocked.Increment(ref _next);
+            return prefix + "1" + DateTime.Now.Ticks.ToString().Substring(6) + Interlocked.Increment(ref _next);
         }
 
         private static int _next;
